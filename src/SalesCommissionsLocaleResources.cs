@@ -7,7 +7,7 @@ namespace Nop.Plugin.Misc.SalesCommissions;
 /// </summary>
 public static class SalesCommissionsLocaleResources
 {
-    public static IReadOnlyDictionary<string, (string, string)> Resources { get; } = new Dictionary<string, (string, string)>
+    public static IReadOnlyDictionary<string, (string EnglishValue, string SpanishValue)> Resources { get; } = new Dictionary<string, (string EnglishValue, string SpanishValue)>
     {
         // Every plugin key starts with "Plugins.Misc.SalesCommissions.", and the views and
         // controllers look texts up by that full string. Renaming a key here without renaming

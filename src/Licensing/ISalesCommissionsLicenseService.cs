@@ -23,9 +23,9 @@ public interface ISalesCommissionsLicenseService
     Task<bool> IsTrialWatermarkRequiredAsync(int storeId);
 
     /// <summary>
-    /// Trial usage for the store: commission-bearing orders in the current month and active salespeople.
+    /// Trial usage for the store: active salespeople and the trial limit.
     /// </summary>
-    Task<(int MonthlyOrders, int ActiveSalespeople)> GetTrialUsageAsync(int storeId);
+    Task<(int ActiveSalespeople, int Limit)> GetTrialUsageAsync(int storeId);
 
     /// <summary>
     /// Drops the cached status so the next read re-resolves it.

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
+using LinqToDB.Async;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Plugin.Misc.SalesCommissions.Domain;

@@ -46,7 +46,7 @@ public class Migration_0004_Resources : Migration
             foreach (var item in SalesCommissionsLocaleResources.Resources)
             {
                 var resourceName = item.Key;
-                var value = isSpanishCatalog ? item.Value.Spanish : item.Value.English;
+                var value = isSpanishCatalog ? item.Value.SpanishValue : item.Value.EnglishValue;
 
                 // Name matching ignores case, so a stored resource differing only in letter case
                 // is still found and replaced rather than duplicated.

@@ -6,6 +6,7 @@ using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 

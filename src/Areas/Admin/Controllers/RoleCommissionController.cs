@@ -5,6 +5,7 @@ using Nop.Plugin.Misc.SalesCommissions.Domain;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 

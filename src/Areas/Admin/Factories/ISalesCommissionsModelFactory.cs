@@ -41,7 +41,7 @@ public interface ISalesCommissionsModelFactory
     /// <summary>
     /// Prepares a role commission model, optionally from an existing role commission.
     /// </summary>
-    Task<RoleCommissionModel> PrepareRoleCommissionModelAsync(RoleCommissionModel model, RoleCommission roleCommission);
+    Task<RoleCommissionModel> PrepareRoleCommissionModelAsync(RoleCommissionModel model, RoleCommission roleCommission = null);
 
     /// <summary>
     /// Prepares the rule search model.
@@ -56,7 +56,7 @@ public interface ISalesCommissionsModelFactory
     /// <summary>
     /// Prepares a commission rule model, optionally from an existing rule.
     /// </summary>
-    Task<CommissionRuleModel> PrepareRuleModelAsync(CommissionRuleModel model, CommissionRule rule);
+    Task<CommissionRuleModel> PrepareRuleModelAsync(CommissionRuleModel model, CommissionRule rule = null);
 
     /// <summary>
     /// Prepares the report search model.

@@ -284,7 +284,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
         {
             // With no linked customer there is no role to look up, so the text falls through to
             // "none".
-            var roleCommission = customer is null ? null : await _roleCommissionService.GetBestForCustomerAsync(customer);
+            var roleCommission = customer is null ? null : await _roleCommissionService.GetBestForCustomerAsync(customer, salesperson.StoreId);
             if (roleCommission is not null)
             {
                 var role = await _customerService.GetCustomerRoleByIdAsync(roleCommission.CustomerRoleId);

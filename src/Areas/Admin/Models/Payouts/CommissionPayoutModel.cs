@@ -40,6 +40,8 @@ public record CommissionPayoutModel : BaseNopEntityModel
     /// </summary>
     public string TotalText { get; set; }
 
+    public decimal TotalAmount { get; set; }
+
     public string StatusText { get; set; }
 
     public string StatusBadgeClass { get; set; }

@@ -17,6 +17,8 @@ public record OrderCommissionModel : BaseNopEntityModel
     /// </summary>
     public string BaseText { get; set; }
 
+    public decimal CommissionableBase { get; set; }
+
     public string PercentText { get; set; }
 
     public string AmountText { get; set; }

@@ -1,4 +1,5 @@
 using FluentValidation;
+using Nop.Plugin.Misc.SalesCommissions.Domain;
 using Nop.Services.Localization;
 using Nop.Web.Framework.Validators;
 
@@ -16,14 +17,14 @@ public class CommissionRuleValidator : BaseNopValidator<CommissionRuleModel>
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesCommissions.Validation.PercentRange"));
 
         // Other scopes skip this check, so a stale SKU is not rejected.
-        When(model => model.ScopeId == (int)CommissionScope.Product, () =>
+        When(model => model.ScopeId == (int)CommissionRuleScope.Product, () =>
         {
             RuleFor(model => model.ProductSkuOrId)
                 .NotEmpty()
                 .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesCommissions.Rules.Fields.Product.Required"));
         });
 
-        When(model => model.ScopeId == (int)CommissionScope.Category, () =>
+        When(model => model.ScopeId == (int)CommissionRuleScope.Category, () =>
         {
             // Zero is the unselected dropdown value, so it fails here.
             RuleFor(model => model.CategoryId)
