@@ -294,6 +294,7 @@ namespace Nop.Data.Migrations
     public interface IMigrationManager
     {
         void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation, bool commitVersionOnly = false);
+        void ApplyDownMigrations(Assembly assembly);
     }
 
     public class MigrationManager : IMigrationManager
@@ -345,6 +346,35 @@ namespace Nop.Data.Migrations
                     Description = attribute.Description,
                     AppliedOnUtc = DateTime.UtcNow
                 }).GetAwaiter().GetResult();
+            }
+        }
+
+        /// <summary>
+        /// Runs Down, newest first, for the assembly's applied migrations and forgets them, so a later install runs
+        /// them again.
+        /// </summary>
+        public void ApplyDownMigrations(Assembly assembly)
+        {
+            var migrations = assembly.GetTypes()
+                .Where(t => typeof(IMigration).IsAssignableFrom(t) && !t.IsAbstract)
+                .Select(t => (Type: t, Attribute: t.GetCustomAttribute<NopMigrationAttribute>()))
+                .Where(m => m.Attribute != null && _versionRepository.Table.Any(v => v.Version == m.Attribute.Version))
+                .OrderByDescending(m => m.Attribute.Version)
+                .ToList();
+            if (migrations.Count == 0)
+                return;
+
+            using var runnerServices = new ServiceCollection()
+                .AddFluentMigratorCore()
+                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(_dataSettings.ConnectionString))
+                .BuildServiceProvider(false);
+            using var scope = runnerServices.CreateScope();
+            var migrationRunner = scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
+
+            foreach (var (type, attribute) in migrations)
+            {
+                migrationRunner.Down((IMigration)ActivatorUtilities.CreateInstance(_serviceProvider, type));
+                _versionRepository.DeleteAsync(_versionRepository.Table.Where(v => v.Version == attribute.Version).ToList()).GetAwaiter().GetResult();
             }
         }
     }

@@ -129,6 +129,7 @@ namespace Nop.Services.Plugins
         public async Task UninstallPluginAsync(PluginDescriptor descriptor)
         {
             await GetPluginInstance<IPlugin>(descriptor).UninstallAsync();
+            _migrationManager.ApplyDownMigrations(descriptor.PluginType.Assembly);
             await _installedPluginRepository.DeleteAsync(_installedPluginRepository.Table.Where(p => p.SystemName == descriptor.SystemName).ToList());
         }
 

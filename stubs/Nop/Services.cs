@@ -822,14 +822,12 @@ namespace Nop.Services.ScheduleTasks
 
         public async Task ExecuteAsync(ScheduleTask scheduleTask)
         {
-            var type = Type.GetType(scheduleTask.Type) ?? throw new InvalidOperationException($"Schedule task type {scheduleTask.Type} not found.");
-            var task = (IScheduleTask)ActivatorUtilities.CreateInstance(_serviceProvider, type);
-
             scheduleTask.LastStartUtc = DateTime.UtcNow;
             await _scheduleTaskService.UpdateTaskAsync(scheduleTask);
             try
             {
-                await task.ExecuteAsync();
+                var type = Type.GetType(scheduleTask.Type) ?? throw new InvalidOperationException($"Schedule task type {scheduleTask.Type} not found.");
+                await ((IScheduleTask)ActivatorUtilities.CreateInstance(_serviceProvider, type)).ExecuteAsync();
                 scheduleTask.LastSuccessUtc = DateTime.UtcNow;
             }
             catch (Exception exception)

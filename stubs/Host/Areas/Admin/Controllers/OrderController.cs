@@ -96,7 +96,7 @@ namespace Nop.Web.Areas.Admin.Controllers
                     Quantity = quantity,
                     UnitPriceExclTax = p.Price,
                     PriceExclTax = priceExclTax,
-                    PriceInclTax = Math.Round(priceExclTax * (1 + model.TaxRate / 100), 2),
+                    PriceInclTax = priceExclTax * (1 + model.TaxRate / 100),
                     OriginalProductCost = p.ProductCost
                 };
             }).ToList();
@@ -205,7 +205,7 @@ namespace Nop.Web.Areas.Admin.Controllers
 
             if (amount <= 0 || amount > order.OrderTotal - order.RefundedAmount)
             {
-                _notificationService.ErrorNotification($"Enter an amount above 0 and at most {order.OrderTotal - order.RefundedAmount:0.00}.");
+                _notificationService.ErrorNotification($"Enter an amount above 0 and at most {order.OrderTotal - order.RefundedAmount}.");
                 return RedirectToAction(nameof(Edit), new { id });
             }
 
