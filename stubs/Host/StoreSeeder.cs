@@ -43,7 +43,9 @@ namespace Nop.Web
         private static async Task SeedStoreAsync(System.IServiceProvider provider, string storeUrl)
         {
             var english = await InsertAsync(provider, new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", DisplayOrder = 1 });
-            await InsertAsync(provider, new Language { Name = "Español", LanguageCulture = "es-ES", UniqueSeoCode = "es", DisplayOrder = 2 });
+            var spanish = await InsertAsync(provider, new Language { Name = "Español", LanguageCulture = "es-ES", UniqueSeoCode = "es", DisplayOrder = 2 });
+            await InsertAsync(provider, new LocaleStringResource { LanguageId = english.Id, ResourceName = "Admin.Plugins.Saved", ResourceValue = "The plugin settings have been saved." });
+            await InsertAsync(provider, new LocaleStringResource { LanguageId = spanish.Id, ResourceName = "Admin.Plugins.Saved", ResourceValue = "La configuración del plugin se ha guardado." });
             await InsertAsync(provider, new Store { Name = "Demo store", Url = storeUrl, Hosts = "127.0.0.1,localhost", DefaultLanguageId = english.Id });
 
             var administrators = await InsertAsync(provider, new CustomerRole { Name = "Administrators", SystemName = NopCustomerDefaults.AdministratorsRoleName });

@@ -29,17 +29,22 @@ public class ConfigurationTests
     {
         using var host = new TestHost();
 
-        var response = await host.PostAsync(ConfigureUrl, Form("20", "40", " POS.Key ", "IncludeShippingInBase", "ReverseOnRefund", "DeleteDataOnUninstall"), ConfigureUrl);
+        var response = await host.PostAsync(ConfigureUrl, Form("30", "40", " POS.Key ", "IncludeShippingInBase", "ReverseOnRefund", "DeleteDataOnUninstall"), ConfigureUrl);
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var page = await host.GetStringAsync(ConfigureUrl);
-        Assert.Contains("<option selected=\"selected\" value=\"20\">", page);
+        Assert.Contains("<option selected=\"selected\" value=\"30\">", page);
         Assert.Contains("<option selected=\"selected\" value=\"40\">", page);
         Assert.Contains("name=\"PosCustomValueKey\" value=\"POS.Key\"", page);
         var settings = await LoadAsync(host, 1);
-        Assert.Equal((AccrualTrigger.OnCompleted, CommissionBasis.Margin), (settings.AccrualTrigger, settings.CommissionBasis));
+        Assert.Equal((AccrualTrigger.OnPlaced, CommissionBasis.Margin, "POS.Key"), (settings.AccrualTrigger, settings.CommissionBasis, settings.PosCustomValueKey));
         Assert.True(settings.IncludeShippingInBase && settings.ReverseOnRefund && settings.DeleteDataOnUninstall);
         Assert.False(settings.DeductOrderLevelDiscountProportionally || settings.ReverseOnCancellation);
+
+        await host.AddSalespersonAsync("john.smith@example.com", 10m);
+        var orderId = await host.PlaceOrderAsync("john.smith@example.com", new Dictionary<string, int> { ["MOUSE-01"] = 2 }, posValue: host.CustomerId("john.smith@example.com").ToString());
+        await using var scope = host.Scope();
+        Assert.Equal(30m, host.Get<IRepository<OrderCommission>>(scope).Table.Single(c => c.OrderId == orderId).CommissionableBase);
     }
 
     [Fact]

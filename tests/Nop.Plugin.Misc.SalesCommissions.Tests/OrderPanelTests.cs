@@ -1,0 +1,196 @@
+using System.Text.RegularExpressions;
+using Nop.Core.Domain.Customers;
+using Nop.Data;
+using Nop.Plugin.Misc.SalesCommissions.Domain;
+
+namespace Nop.Plugin.Misc.SalesCommissions.Tests;
+
+public class OrderPanelTests
+{
+    private static readonly Dictionary<string, int> Items = new() { ["MOUSE-01"] = 2, ["BOOK-CS"] = 1 };
+
+    /// <summary>
+    /// Posts a panel form with the order page's token and returns the order page it redirects to.
+    /// </summary>
+    private static async Task<string> PanelPostAsync(TestHost host, string action, int orderId, Dictionary<string, string> fields = null)
+    {
+        var response = await host.PostAsync($"/Admin/OrderCommission/{action}",
+            new Dictionary<string, string>(fields ?? new()) { ["orderId"] = orderId.ToString() }, $"/Admin/Order/Edit/{orderId}");
+        Assert.Equal($"/Admin/Order/Edit/{orderId}", response.Headers.Location!.OriginalString);
+        return await host.GetStringAsync($"/Admin/Order/Edit/{orderId}");
+    }
+
+    private static Task<string> AssignAsync(TestHost host, int orderId, int salespersonId, string email = "") =>
+        PanelPostAsync(host, "Assign", orderId, new() { ["salespersonId"] = salespersonId.ToString(), ["customerEmail"] = email });
+
+    private static List<OrderCommission> Rows(TestHost host, int orderId)
+    {
+        using var scope = host.Scope();
+        return host.Get<IRepository<OrderCommission>>(scope).Table.Where(c => c.OrderId == orderId).OrderBy(c => c.Id).ToList();
+    }
+
+    /// <summary>
+    /// A paid order of 90.00 attributed to the salesperson's customer at the till, so its commission is accrued.
+    /// </summary>
+    private static async Task<int> AccruedOrderAsync(TestHost host, string salespersonEmail)
+    {
+        var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items, posValue: host.CustomerId(salespersonEmail).ToString());
+        await host.OrderActionAsync(orderId, "MarkPaid");
+        return orderId;
+    }
+
+    [Fact]
+    public async Task OrderPage_ShowsThePanel_WithNoCommissionOrTheAccruedOne_AndItsForms()
+    {
+        using var host = new TestHost();
+        var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var bare = await host.PlaceOrderAsync("wei.chen@example.com", Items);
+
+        var page = await host.GetStringAsync($"/Admin/Order/Edit/{bare}");
+
+        Assert.Contains("This order has no salesperson yet.", page);
+        Assert.Contains("action=\"/Admin/OrderCommission/Assign\"", page);
+        Assert.Contains($"name=\"orderId\" value=\"{bare}\"", page);
+        Assert.Contains($"<option value=\"{john}\">john.smith</option>", page);
+        Assert.Contains("name=\"salespersonId\"", page);
+        Assert.Contains("name=\"customerEmail\"", page);
+        Assert.DoesNotContain("/Admin/OrderCommission/Recompute", page);
+        var before = page[..page.IndexOf("sales-commissions-order-panel")];
+        Assert.Equal(Regex.Matches(before, "<form").Count, Regex.Matches(before, "</form>").Count);
+
+        page = await host.GetStringAsync($"/Admin/Order/Edit/{await AccruedOrderAsync(host, "john.smith@example.com")}");
+
+        Assert.Contains("<dd>john.smith</dd>", page);
+        Assert.Contains("<dd>$9.00</dd>", page);
+        Assert.Contains($"<option selected=\"selected\" value=\"{john}\">john.smith</option>", page);
+        Assert.Contains("This order already earned a commission.", page);
+        Assert.Contains("action=\"/Admin/OrderCommission/Recompute\"", page);
+    }
+
+    [Fact]
+    public async Task Assign_OnAPaidOrderWithoutCommission_AccruesAtOnceForThePickedSalesperson()
+    {
+        using var host = new TestHost();
+        var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items);
+        await host.OrderActionAsync(orderId, "MarkPaid");
+
+        var page = await AssignAsync(host, orderId, john);
+
+        Assert.Contains("The salesperson has been assigned.", page);
+        var row = Assert.Single(Rows(host, orderId));
+        Assert.Equal((john, CommissionStatus.Accrued, AttributionSource.Manual, 9m), (row.SalespersonId, row.Status, row.AttributionSource, row.Amount));
+    }
+
+    [Fact]
+    public async Task Assign_ByEmailOfACustomerWithACommissionedRole_RegistersAndAssignsThem()
+    {
+        using var host = new TestHost();
+        var anna = host.CustomerId("anna.novak@example.com");
+        var role = new CustomerRole { Name = "Sales reps", SystemName = "SalesReps" };
+        await using (var scope = host.Scope())
+        {
+            await host.Get<IRepository<CustomerRole>>(scope).InsertAsync(role);
+            await host.Get<IRepository<CustomerCustomerRoleMapping>>(scope).InsertAsync(new CustomerCustomerRoleMapping { CustomerId = anna, CustomerRoleId = role.Id });
+        }
+        await host.PostAsync("/Admin/RoleCommission/Create", new Dictionary<string, string>
+            { ["CustomerRoleId"] = role.Id.ToString(), ["Percent"] = "12", ["Priority"] = "0", ["Active"] = "true" }, "/Admin/RoleCommission/Create");
+        var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items);
+
+        var page = await AssignAsync(host, orderId, 0, " anna.novak@example.com ");
+
+        Assert.Contains("The salesperson has been assigned.", page);
+        Salesperson salesperson;
+        await using (var scope = host.Scope())
+            salesperson = host.Get<IRepository<Salesperson>>(scope).Table.Single(s => s.CustomerId == anna);
+        var row = Assert.Single(Rows(host, orderId));
+        Assert.Equal((salesperson.Id, CommissionStatus.Pending), (row.SalespersonId, row.Status));
+    }
+
+    [Fact]
+    public async Task Recompute_AfterARateChange_UsesTheNewRateAndKeepsTheReversedShare()
+    {
+        using var host = new TestHost();
+        var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var orderId = await AccruedOrderAsync(host, "john.smith@example.com");
+        await host.OrderActionAsync(orderId, "Refund", 45);
+        await host.PostAsync("/Admin/Salesperson/Edit", new Dictionary<string, string>
+        {
+            ["Id"] = john.ToString(), ["DisplayName"] = "john.smith", ["StoreId"] = "0", ["DefaultCommissionPercent"] = "20",
+            ["AffiliateId"] = "0", ["IsDefaultForStore"] = "false", ["Active"] = "true"
+        }, $"/Admin/Salesperson/Edit/{john}");
+
+        var page = await PanelPostAsync(host, "Recompute", orderId);
+
+        Assert.Contains("The commission has been recomputed.", page);
+        var row = Assert.Single(Rows(host, orderId));
+        Assert.Equal((18m, 9m, CommissionStatus.PartiallyReversed), (row.Amount, row.ReversedAmount, row.Status));
+        Assert.EndsWith("recomputed from live order lines", row.Notes);
+    }
+
+    [Fact]
+    public async Task Reassign_APendingRow_EditsItInPlace()
+    {
+        using var host = new TestHost();
+        await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var maria = await host.AddSalespersonAsync("maria.garcia@example.com", 5);
+        var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items, posValue: host.CustomerId("john.smith@example.com").ToString());
+
+        await AssignAsync(host, orderId, maria);
+
+        var row = Assert.Single(Rows(host, orderId));
+        Assert.Equal((maria, CommissionStatus.Pending, AttributionSource.Manual), (row.SalespersonId, row.Status, row.AttributionSource));
+    }
+
+    [Fact]
+    public async Task Reassign_AnAccruedRow_ReversesItWithANoteAndAccruesANewOne()
+    {
+        using var host = new TestHost();
+        var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var maria = await host.AddSalespersonAsync("maria.garcia@example.com", 5);
+        var orderId = await AccruedOrderAsync(host, "john.smith@example.com");
+
+        await AssignAsync(host, orderId, maria);
+
+        var rows = Rows(host, orderId);
+        Assert.Equal(2, rows.Count);
+        Assert.Equal((john, CommissionStatus.Reversed, 9m), (rows[0].SalespersonId, rows[0].Status, rows[0].ReversedAmount));
+        Assert.EndsWith($"reassigned to salesperson #{maria}", rows[0].Notes);
+        Assert.Equal((maria, CommissionStatus.Accrued, AttributionSource.Manual, 4.5m), (rows[1].SalespersonId, rows[1].Status, rows[1].AttributionSource, rows[1].Amount));
+    }
+
+    [Fact]
+    public async Task Reassign_APaidOutRow_IsRefusedAndChangesNothing()
+    {
+        using var host = new TestHost();
+        var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var maria = await host.AddSalespersonAsync("maria.garcia@example.com", 5);
+        var orderId = await AccruedOrderAsync(host, "john.smith@example.com");
+        await using (var scope = host.Scope())
+        {
+            var repository = host.Get<IRepository<OrderCommission>>(scope);
+            var paid = repository.Table.Single(c => c.OrderId == orderId);
+            paid.Status = CommissionStatus.PaidOut;
+            await repository.UpdateAsync(paid);
+        }
+
+        var page = await AssignAsync(host, orderId, maria);
+
+        Assert.Contains("already paid to the salesperson in a payout and cannot be reassigned.", page);
+        Assert.Contains("Paid to the salesperson in a payout.", page);
+        var row = Assert.Single(Rows(host, orderId));
+        Assert.Equal((john, CommissionStatus.PaidOut), (row.SalespersonId, row.Status));
+    }
+
+    [Fact]
+    public async Task PanelMistakes_AssignWithNothingChosenOrRecomputeWithoutEarnedCommission_OnlyShowANotice()
+    {
+        using var host = new TestHost();
+        await host.AddSalespersonAsync("john.smith@example.com", 10);
+        var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items);
+
+        Assert.Contains("No active salesperson matches.", await AssignAsync(host, orderId, 0));
+        Assert.Contains("Only an earned commission (not yet paid to the salesperson) can be recomputed.", await PanelPostAsync(host, "Recompute", orderId));
+        Assert.Empty(Rows(host, orderId));
+    }
+}
