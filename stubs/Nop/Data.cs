@@ -63,7 +63,17 @@ namespace Nop.Data
 
         public SqliteNopDataProvider(NopDataSettings settings) => _settings = settings;
 
-        public DataConnection Connection => _connection ??= new DataConnection(_settings.Options);
+        public DataConnection Connection => _connection ??= Open();
+
+        /// <summary>
+        /// With the WAL journal a commit need not wait for the disk (synchronous=NORMAL): the database stays consistent.
+        /// </summary>
+        private DataConnection Open()
+        {
+            var connection = new DataConnection(_settings.Options);
+            connection.Execute("PRAGMA synchronous=NORMAL;");
+            return connection;
+        }
 
         public ITable<TEntity> GetTable<TEntity>() where TEntity : BaseEntity => Connection.GetTable<TEntity>();
 
@@ -310,72 +320,64 @@ namespace Nop.Data.Migrations
             _serviceProvider = serviceProvider;
         }
 
+        private static List<(Type Type, NopMigrationAttribute Attribute)> FindMigrations(Assembly assembly) =>
+            assembly.GetTypes()
+                .Where(t => typeof(IMigration).IsAssignableFrom(t) && !t.IsAbstract)
+                .Select(t => (Type: t, Attribute: t.GetCustomAttribute<NopMigrationAttribute>()))
+                .Where(m => m.Attribute != null)
+                .OrderBy(m => m.Attribute.Version)
+                .ToList();
+
+        /// <summary>
+        /// Runs each migration through FluentMigrator's runner without a runner transaction: an immediate SQLite
+        /// transaction would lock out the migrations that write through INopDataProvider's own connection.
+        /// </summary>
+        private void Run(IEnumerable<(Type Type, NopMigrationAttribute Attribute)> migrations, bool up, bool recordOnly = false)
+        {
+            using var runnerServices = new ServiceCollection()
+                .AddFluentMigratorCore()
+                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(_dataSettings.ConnectionString))
+                .BuildServiceProvider(false);
+            using var scope = runnerServices.CreateScope();
+            var migrationRunner = (MigrationRunner)scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
+
+            foreach (var (type, attribute) in migrations)
+            {
+                var migration = new FluentMigrator.Infrastructure.NonAttributedMigrationToMigrationInfoAdapter(
+                    (IMigration)ActivatorUtilities.CreateInstance(_serviceProvider, type));
+                if (up)
+                {
+                    if (!recordOnly)
+                        migrationRunner.ApplyMigrationUp(migration, false);
+                    _versionRepository.InsertAsync(new MigrationVersionInfo { Version = attribute.Version, Description = attribute.Description, AppliedOnUtc = DateTime.UtcNow })
+                        .GetAwaiter().GetResult();
+                }
+                else
+                {
+                    migrationRunner.ApplyMigrationDown(migration, false);
+                    _versionRepository.DeleteAsync(_versionRepository.Table.Where(v => v.Version == attribute.Version).ToList()).GetAwaiter().GetResult();
+                }
+            }
+        }
+
         /// <summary>
         /// Runs, in date order, the assembly's migrations of that process type not applied yet, each once;
         /// with commitVersionOnly they are only recorded as applied.
         /// </summary>
         public void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation, bool commitVersionOnly = false)
         {
-            var migrations = assembly.GetTypes()
-                .Where(t => typeof(IMigration).IsAssignableFrom(t) && !t.IsAbstract)
-                .Select(t => (Type: t, Attribute: t.GetCustomAttribute<NopMigrationAttribute>()))
-                .Where(m => m.Attribute != null && (m.Attribute.TargetMigrationProcess == migrationProcessType || m.Attribute.TargetMigrationProcess == MigrationProcessType.NoMatter))
-                .OrderBy(m => m.Attribute.Version)
+            var migrations = FindMigrations(assembly)
+                .Where(m => m.Attribute.TargetMigrationProcess == migrationProcessType || m.Attribute.TargetMigrationProcess == MigrationProcessType.NoMatter)
+                .Where(m => !_versionRepository.Table.Any(v => v.Version == m.Attribute.Version))
                 .ToList();
-            if (migrations.Count == 0)
-                return;
-
-            using var runnerServices = new ServiceCollection()
-                .AddFluentMigratorCore()
-                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(_dataSettings.ConnectionString))
-                .BuildServiceProvider(false);
-            using var scope = runnerServices.CreateScope();
-            var migrationRunner = scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
-
-            foreach (var (type, attribute) in migrations)
-            {
-                if (_versionRepository.Table.Any(v => v.Version == attribute.Version))
-                    continue;
-
-                if (!commitVersionOnly)
-                    migrationRunner.Up((IMigration)ActivatorUtilities.CreateInstance(_serviceProvider, type));
-
-                _versionRepository.InsertAsync(new MigrationVersionInfo
-                {
-                    Version = attribute.Version,
-                    Description = attribute.Description,
-                    AppliedOnUtc = DateTime.UtcNow
-                }).GetAwaiter().GetResult();
-            }
+            Run(migrations, true, commitVersionOnly);
         }
 
         /// <summary>
         /// Runs Down, newest first, for the assembly's applied migrations and forgets them, so a later install runs
         /// them again.
         /// </summary>
-        public void ApplyDownMigrations(Assembly assembly)
-        {
-            var migrations = assembly.GetTypes()
-                .Where(t => typeof(IMigration).IsAssignableFrom(t) && !t.IsAbstract)
-                .Select(t => (Type: t, Attribute: t.GetCustomAttribute<NopMigrationAttribute>()))
-                .Where(m => m.Attribute != null && _versionRepository.Table.Any(v => v.Version == m.Attribute.Version))
-                .OrderByDescending(m => m.Attribute.Version)
-                .ToList();
-            if (migrations.Count == 0)
-                return;
-
-            using var runnerServices = new ServiceCollection()
-                .AddFluentMigratorCore()
-                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(_dataSettings.ConnectionString))
-                .BuildServiceProvider(false);
-            using var scope = runnerServices.CreateScope();
-            var migrationRunner = scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
-
-            foreach (var (type, attribute) in migrations)
-            {
-                migrationRunner.Down((IMigration)ActivatorUtilities.CreateInstance(_serviceProvider, type));
-                _versionRepository.DeleteAsync(_versionRepository.Table.Where(v => v.Version == attribute.Version).ToList()).GetAwaiter().GetResult();
-            }
-        }
+        public void ApplyDownMigrations(Assembly assembly) =>
+            Run(FindMigrations(assembly).Where(m => _versionRepository.Table.Any(v => v.Version == m.Attribute.Version)).Reverse(), false);
     }
 }
