@@ -24,27 +24,18 @@ namespace Nop.Core
     /// </summary>
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
-        int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
     }
 
     public class PagedList<T> : List<T>, IPagedList<T>
     {
-        public PagedList(IEnumerable<T> items, int pageIndex, int pageSize, int totalCount)
+        public PagedList(IEnumerable<T> items, int totalCount)
         {
             AddRange(items);
-            PageIndex = pageIndex;
-            PageSize = Math.Max(pageSize, 1);
             TotalCount = totalCount;
-            TotalPages = (int)Math.Ceiling(totalCount / (double)PageSize);
         }
 
-        public int PageIndex { get; }
-        public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages { get; }
     }
 
     public interface IStoreContext
@@ -95,7 +86,6 @@ namespace Nop.Core.Caching
         CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters);
         Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire);
         Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-        Task ClearAsync();
     }
 
     /// <summary>
@@ -123,12 +113,6 @@ namespace Nop.Core.Caching
             var text = prefixParameters.Length == 0 ? prefix : string.Format(prefix, prefixParameters);
             foreach (var key in _items.Keys.Where(k => k.StartsWith(text, StringComparison.OrdinalIgnoreCase)))
                 _items.TryRemove(key, out _);
-            return Task.CompletedTask;
-        }
-
-        public Task ClearAsync()
-        {
-            _items.Clear();
             return Task.CompletedTask;
         }
     }

@@ -122,7 +122,7 @@ namespace Nop.Data
             var query = func?.Invoke(Table) ?? Table;
             var total = query.Count();
             var items = pageSize == int.MaxValue ? query.ToList() : query.Skip(pageIndex * pageSize).Take(pageSize).ToList();
-            return Task.FromResult<IPagedList<TEntity>>(new PagedList<TEntity>(items, pageIndex, pageSize, total));
+            return Task.FromResult<IPagedList<TEntity>>(new PagedList<TEntity>(items, total));
         }
 
         public Task InsertAsync(TEntity entity)

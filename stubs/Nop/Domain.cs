@@ -64,7 +64,6 @@ namespace Nop.Core.Domain.Customers
 {
     public class Customer : BaseEntity
     {
-        public Guid CustomerGuid { get; set; } = Guid.NewGuid();
         public string Email { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }

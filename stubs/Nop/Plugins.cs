@@ -46,7 +46,6 @@ namespace Nop.Services.Plugins
         public string Group { get; set; }
         public string Version { get; set; }
         public string FileName { get; set; }
-        public string Description { get; set; }
         public bool Installed { get; set; }
         public string InstalledVersion { get; set; }
         public Type PluginType { get; set; }

@@ -24,15 +24,15 @@ public class CommissionCalculationTests
     private static async Task<(OrderCommission Row, IList<OrderCommissionLine> Lines)> AccrueStandardOrderAsync(TestHost host, string seller,
         Action<SalesCommissionsSettings> change = null)
     {
-        await OrderFlow.ConfigureAsync(host, s =>
+        await host.ConfigureAsync(s =>
         {
             s.AccrualTrigger = AccrualTrigger.OnPlaced;
             change?.Invoke(s);
         });
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(seller));
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal(CommissionStatus.Accrued, row.Status);
-        return (row, await OrderFlow.LinesAsync(host, row.Id));
+        return (row, await host.LinesAsync(row.Id));
     }
 
     private static (decimal Base, decimal Percent, CommissionRateSource Source, decimal Commission)[] Breakdown(IList<OrderCommissionLine> lines) =>
@@ -41,7 +41,7 @@ public class CommissionCalculationTests
     private static async Task AssertBasisAsync(CommissionBasis basis, decimal mouseBase, decimal bookBase, Action<SalesCommissionsSettings> change = null)
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
 
         var (row, lines) = await AccrueStandardOrderAsync(host, John, s =>
         {
@@ -100,8 +100,8 @@ public class CommissionCalculationTests
     public async Task Rate_AProductRule_ComesBeforeTheOwnRate()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.AddRuleAsync(host, 15m, sku: "BOOK-CS");
+        await host.AddSalespersonAsync(John, 10m);
+        await host.AddRuleAsync(15m, sku: "BOOK-CS");
 
         var (row, lines) = await AccrueStandardOrderAsync(host, John);
 
@@ -118,11 +118,11 @@ public class CommissionCalculationTests
     public async Task Rate_ACategoryRule_ComesBeforeTheRoleRate_WhichComesBeforeNone()
     {
         using var host = new TestHost();
-        var staff = await OrderFlow.GiveRoleAsync(host, Maria, "Sales staff");
-        var maria = await OrderFlow.AddSalespersonAsync(host, Maria, null);
-        await OrderFlow.AddRoleCommissionAsync(host, staff, 4m);
+        var staff = await host.GiveRoleAsync(Maria, "Sales staff");
+        var maria = await host.AddSalespersonAsync(Maria, null);
+        await host.AddRoleCommissionAsync(staff, 4m);
         // Books is category 2; the rule is Maria's own.
-        await OrderFlow.AddRuleAsync(host, 7m, categoryId: 2, salespersonId: maria);
+        await host.AddRuleAsync(7m, categoryId: 2, salespersonId: maria);
 
         var (row, lines) = await AccrueStandardOrderAsync(host, Maria);
 
@@ -138,9 +138,9 @@ public class CommissionCalculationTests
     public async Task Rate_OwnRate_ComesBeforeTheRoleRate()
     {
         using var host = new TestHost();
-        var staff = await OrderFlow.GiveRoleAsync(host, Maria, "Sales staff");
-        await OrderFlow.AddSalespersonAsync(host, Maria, 6m);
-        await OrderFlow.AddRoleCommissionAsync(host, staff, 4m);
+        var staff = await host.GiveRoleAsync(Maria, "Sales staff");
+        await host.AddSalespersonAsync(Maria, 6m);
+        await host.AddRoleCommissionAsync(staff, 4m);
 
         var (row, lines) = await AccrueStandardOrderAsync(host, Maria);
 
@@ -152,10 +152,10 @@ public class CommissionCalculationTests
     public async Task Rate_NoRuleNoOwnRateNoRole_RecordsEachLineAtZero()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, Maria, null);
+        await host.AddSalespersonAsync(Maria, null);
         // A rule for another salesperson does not apply.
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.AddRuleAsync(host, 15m, sku: "BOOK-CS", salespersonId: john);
+        var john = await host.AddSalespersonAsync(John, 10m);
+        await host.AddRuleAsync(15m, sku: "BOOK-CS", salespersonId: john);
 
         var (row, lines) = await AccrueStandardOrderAsync(host, Maria);
 
@@ -171,15 +171,15 @@ public class CommissionCalculationTests
     public async Task Rate_AmongMatchingRules_PriorityThenProductOverCategoryThenOwnOverGlobal()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        var john = await host.AddSalespersonAsync(John, 10m);
         // MOUSE-01 (Computers, category 1): a category rule of higher priority beats the product rule.
-        await OrderFlow.AddRuleAsync(host, 11m, sku: "MOUSE-01");
-        await OrderFlow.AddRuleAsync(host, 12m, categoryId: 1, priority: 1);
+        await host.AddRuleAsync(11m, sku: "MOUSE-01");
+        await host.AddRuleAsync(12m, categoryId: 1, priority: 1);
         // BOOK-CS (Books, category 2), all at one priority: the product rules beat the category rule, and John's own
         // product rule beats the global one although its percent is lower.
-        await OrderFlow.AddRuleAsync(host, 20m, categoryId: 2);
-        await OrderFlow.AddRuleAsync(host, 15m, sku: "BOOK-CS");
-        await OrderFlow.AddRuleAsync(host, 14m, sku: "BOOK-CS", salespersonId: john);
+        await host.AddRuleAsync(20m, categoryId: 2);
+        await host.AddRuleAsync(15m, sku: "BOOK-CS");
+        await host.AddRuleAsync(14m, sku: "BOOK-CS", salespersonId: john);
 
         var (_, lines) = await AccrueStandardOrderAsync(host, John);
 
@@ -194,11 +194,11 @@ public class CommissionCalculationTests
     public async Task Rate_AmongTheSellersRoles_TheRoleCommissionOfHigherPriorityWins()
     {
         using var host = new TestHost();
-        var staff = await OrderFlow.GiveRoleAsync(host, Maria, "Sales staff");
-        var seniors = await OrderFlow.GiveRoleAsync(host, Maria, "Senior staff");
-        await OrderFlow.AddSalespersonAsync(host, Maria, null);
-        await OrderFlow.AddRoleCommissionAsync(host, staff, 4m);
-        await OrderFlow.AddRoleCommissionAsync(host, seniors, 3m, priority: 5);
+        var staff = await host.GiveRoleAsync(Maria, "Sales staff");
+        var seniors = await host.GiveRoleAsync(Maria, "Senior staff");
+        await host.AddSalespersonAsync(Maria, null);
+        await host.AddRoleCommissionAsync(staff, 4m);
+        await host.AddRoleCommissionAsync(seniors, 3m, priority: 5);
 
         var (row, lines) = await AccrueStandardOrderAsync(host, Maria);
 
@@ -210,20 +210,20 @@ public class CommissionCalculationTests
     public async Task Margin_ADiscountShareAboveALinesMargin_ClampsThatLineAtZero()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.ConfigureAsync(host, s => (s.AccrualTrigger, s.CommissionBasis) = (AccrualTrigger.OnPlaced, CommissionBasis.Margin));
+        await host.AddSalespersonAsync(John, 10m);
+        await host.ConfigureAsync(s => (s.AccrualTrigger, s.CommissionBasis) = (AccrualTrigger.OnPlaced, CommissionBasis.Margin));
 
         // LAPTOP-14 1200 (cost 900, margin 300) and MOUSE-01 25 (cost 10, margin 15); the discount of 490 is shared
         // 480 and 10, which leaves 0 (not −180) and 5.
         var orderId = await host.PlaceOrderAsync("anna.novak@example.com", new Dictionary<string, int> { ["LAPTOP-14"] = 1, ["MOUSE-01"] = 1 }, discount: 490m,
             posValue: host.CustomerId(John).ToString());
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal(new[]
         {
             (0m, 10m, CommissionRateSource.Salesperson, 0m),
             (5m, 10m, CommissionRateSource.Salesperson, 0.5m)
-        }, Breakdown(await OrderFlow.LinesAsync(host, row.Id)));
+        }, Breakdown(await host.LinesAsync(row.Id)));
         Assert.Equal((5m, 0.5m), (OrderFlow.Round(row.CommissionableBase), OrderFlow.Round(row.Amount)));
     }
 }

@@ -2,7 +2,6 @@ using System.Net;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
-using Nop.Services.Configuration;
 
 namespace Nop.Plugin.Misc.SalesCommissions.Tests;
 
@@ -18,12 +17,6 @@ public class ConfigurationTests
         return fields;
     }
 
-    private static async Task<SalesCommissionsSettings> LoadAsync(TestHost host, int storeId = 0)
-    {
-        await using var scope = host.Scope();
-        return await host.Get<ISettingService>(scope).LoadSettingAsync<SalesCommissionsSettings>(storeId);
-    }
-
     [Fact]
     public async Task Configure_SavesTheSettingsAndShowsThemBack()
     {
@@ -36,7 +29,7 @@ public class ConfigurationTests
         Assert.Contains("<option selected=\"selected\" value=\"30\">", page);
         Assert.Contains("<option selected=\"selected\" value=\"40\">", page);
         Assert.Contains("name=\"PosCustomValueKey\" value=\"POS.Key\"", page);
-        var settings = await LoadAsync(host, 1);
+        var settings = await host.LoadSettingsAsync(1);
         Assert.Equal((AccrualTrigger.OnPlaced, CommissionBasis.Margin, "POS.Key"), (settings.AccrualTrigger, settings.CommissionBasis, settings.PosCustomValueKey));
         Assert.True(settings.IncludeShippingInBase && settings.ReverseOnRefund && settings.DeleteDataOnUninstall);
         Assert.False(settings.DeductOrderLevelDiscountProportionally || settings.ReverseOnCancellation);
@@ -55,7 +48,7 @@ public class ConfigurationTests
         var response = await host.PostAsync(ConfigureUrl, Form("30", "10", ""), ConfigureUrl);
 
         Assert.Contains("Enter the POS cashier key.", await response.Content.ReadAsStringAsync());
-        var settings = await LoadAsync(host);
+        var settings = await host.LoadSettingsAsync();
         Assert.Equal(AccrualTrigger.OnPaid, settings.AccrualTrigger);
         Assert.Equal(new SalesCommissionsSettings().PosCustomValueKey, settings.PosCustomValueKey);
     }
@@ -74,7 +67,7 @@ public class ConfigurationTests
         fields["ActiveStoreScopeConfiguration"] = second.Id.ToString();
         await host.PostAsync(ConfigureUrl, fields, ConfigureUrl);
 
-        var (store, global) = (await LoadAsync(host, second.Id), await LoadAsync(host));
+        var (store, global) = (await host.LoadSettingsAsync(second.Id), await host.LoadSettingsAsync());
         Assert.Equal((AccrualTrigger.OnPlaced, "POS.Key"), (store.AccrualTrigger, store.PosCustomValueKey));
         Assert.Equal(CommissionBasis.LineSubtotalExclTax, store.CommissionBasis);
         Assert.Equal((AccrualTrigger.OnPaid, CommissionBasis.LineSubtotalExclTax), (global.AccrualTrigger, global.CommissionBasis));

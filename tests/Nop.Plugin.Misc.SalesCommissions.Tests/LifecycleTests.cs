@@ -77,13 +77,7 @@ public class LifecycleTests
     public async Task Install_FromThePluginPage_CreatesTablesSettingsWidgetTextsPermissionsTaskAndMenu()
     {
         using var host = new TestHost();
-        await using (var scope = host.Scope())
-        {
-            var settingService = host.Get<ISettingService>(scope);
-            var settings = await settingService.LoadSettingAsync<SalesCommissionsSettings>();
-            settings.DeleteDataOnUninstall = true;
-            await settingService.SaveSettingAsync(settings);
-        }
+        await host.ConfigureAsync(s => s.DeleteDataOnUninstall = true);
         await PluginPageAsync(host, "Uninstall");
 
         await PluginPageAsync(host, "Install");

@@ -1,6 +1,4 @@
-using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
-using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Orders;
@@ -8,7 +6,6 @@ using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
 using Nop.Plugin.Misc.SalesCommissions.Services;
-using Nop.Services.Configuration;
 using Nop.Services.Events;
 
 namespace Nop.Plugin.Misc.SalesCommissions.Tests;
@@ -29,46 +26,46 @@ public class OrderEventTests
     public async Task Placed_WithTheDefaultTrigger_RecordsAPendingRowForThePosSalesperson()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        var john = await host.AddSalespersonAsync(John, 10m);
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, CommissionStatus.Pending, AttributionSource.PosCashier), (row.SalespersonId, row.Status, row.AttributionSource));
         Assert.Equal((0m, 0m, (DateTime?)null), (row.Amount, row.CommissionableBase, row.AccruedOnUtc));
-        Assert.Empty(await OrderFlow.LinesAsync(host, row.Id));
+        Assert.Empty(await host.LinesAsync(row.Id));
     }
 
     [Fact]
     public async Task Placed_WithTriggerOnPlaced_AccruesAtOnce()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.ConfigureAsync(host, s => s.AccrualTrigger = AccrualTrigger.OnPlaced);
+        await host.AddSalespersonAsync(John, 10m);
+        await host.ConfigureAsync(s => s.AccrualTrigger = AccrualTrigger.OnPlaced);
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal(CommissionStatus.Accrued, row.Status);
         Assert.Equal((270m, 27m, 10m), OrderFlow.Round(row.CommissionableBase, row.Amount, row.CommissionPercentEffective));
         Assert.NotNull(row.AccruedOnUtc);
-        Assert.Equal(2, (await OrderFlow.LinesAsync(host, row.Id)).Count);
+        Assert.Equal(2, (await host.LinesAsync(row.Id)).Count);
     }
 
     [Fact]
     public async Task Paid_AccruesThePendingRow()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        var john = await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
 
         await host.OrderActionAsync(orderId, "MarkPaid");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, CommissionStatus.Accrued, AttributionSource.PosCashier), (row.SalespersonId, row.Status, row.AttributionSource));
         Assert.Equal((270m, 27m, 10m), OrderFlow.Round(row.CommissionableBase, row.Amount, row.CommissionPercentEffective));
         Assert.NotNull(row.AccruedOnUtc);
-        var lines = await OrderFlow.LinesAsync(host, row.Id);
+        var lines = await host.LinesAsync(row.Id);
         await using var scope = host.Scope();
         var products = host.Get<IRepository<Nop.Core.Domain.Catalog.Product>>(scope).Table.ToDictionary(p => p.Id, p => p.Sku);
         var items = host.Get<IRepository<OrderItem>>(scope).Table.Where(i => i.OrderId == orderId).OrderBy(i => i.Id).ToList();
@@ -81,16 +78,16 @@ public class OrderEventTests
     public async Task Paid_WithTriggerOnCompleted_LeavesTheRowPendingUntilTheOrderIsComplete()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.ConfigureAsync(host, s => s.AccrualTrigger = AccrualTrigger.OnCompleted);
+        await host.AddSalespersonAsync(John, 10m);
+        await host.ConfigureAsync(s => s.AccrualTrigger = AccrualTrigger.OnCompleted);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
 
         await host.OrderActionAsync(orderId, "MarkPaid");
-        Assert.Equal(CommissionStatus.Pending, Assert.Single(await OrderFlow.RowsAsync(host, orderId)).Status);
+        Assert.Equal(CommissionStatus.Pending, Assert.Single(await host.RowsAsync(orderId)).Status);
 
         await host.OrderActionAsync(orderId, "Complete");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.Accrued, 27m), (row.Status, OrderFlow.Round(row.Amount)));
     }
 
@@ -98,47 +95,47 @@ public class OrderEventTests
     public async Task StatusChanged_ToComplete_WithTheDefaultTrigger_ChangesNothing()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
 
         await host.OrderActionAsync(orderId, "Complete");
 
-        Assert.Equal(CommissionStatus.Pending, Assert.Single(await OrderFlow.RowsAsync(host, orderId)).Status);
+        Assert.Equal(CommissionStatus.Pending, Assert.Single(await host.RowsAsync(orderId)).Status);
     }
 
     [Fact]
     public async Task StatusChanged_ToCancelled_ReversesTheWholeAmountWithAnAuditNote()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
 
         await host.OrderActionAsync(orderId, "Cancel");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.Reversed, 27m, 27m), (row.Status, OrderFlow.Round(row.Amount), OrderFlow.Round(row.ReversedAmount)));
         Assert.Equal(new[] { "order cancelled: reversed to 100% of 27.00" }, OrderFlow.Notes(row));
         // The lines keep the accrual's breakdown.
-        Assert.Equal(2, (await OrderFlow.LinesAsync(host, row.Id)).Count);
+        Assert.Equal(2, (await host.LinesAsync(row.Id)).Count);
 
         // Cancelling again changes nothing.
         await host.OrderActionAsync(orderId, "Cancel");
-        Assert.Equal(row.Notes, Assert.Single(await OrderFlow.RowsAsync(host, orderId)).Notes);
+        Assert.Equal(row.Notes, Assert.Single(await host.RowsAsync(orderId)).Notes);
     }
 
     [Fact]
     public async Task StatusChanged_ToCancelled_WithReverseOnCancellationOff_KeepsTheAccrual()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.ConfigureAsync(host, s => s.ReverseOnCancellation = false);
+        await host.AddSalespersonAsync(John, 10m);
+        await host.ConfigureAsync(s => s.ReverseOnCancellation = false);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
 
         await host.OrderActionAsync(orderId, "Cancel");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.Accrued, 0m, null), (row.Status, row.ReversedAmount, row.Notes));
     }
 
@@ -146,23 +143,23 @@ public class OrderEventTests
     public async Task Refunded_PartlyThenFully_ReversesToTheCumulativeRefundedRatio()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
 
         // 85.50 of 342 is 25 %: a quarter of 27.
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.PartiallyReversed, 6.75m), (row.Status, OrderFlow.Round(row.ReversedAmount)));
 
         // A second 85.50 brings the refunded total to 171, 50 %: only the new quarter is added.
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
-        row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.PartiallyReversed, 13.5m, 13.5m), (row.Status, OrderFlow.Round(row.ReversedAmount), OrderFlow.Round(row.NetAmount)));
 
         // The rest refunds the order fully.
         await host.OrderActionAsync(orderId, "Refund", 171m);
-        row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.Reversed, 27m, 0m), (row.Status, OrderFlow.Round(row.ReversedAmount), OrderFlow.Round(row.NetAmount)));
         Assert.Equal(new[]
         {
@@ -176,11 +173,11 @@ public class OrderEventTests
     public async Task Refunded_RepeatedNotification_ChangesNothing()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
-        var before = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var before = Assert.Single(await host.RowsAsync(orderId));
 
         // The host sends the same refund notification again, with the order as it is now.
         await using (var scope = host.Scope())
@@ -189,7 +186,7 @@ public class OrderEventTests
             await host.Get<IEventPublisher>(scope).PublishAsync(new OrderRefundedEvent(order, 85.5m));
         }
 
-        var after = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var after = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.PartiallyReversed, 6.75m), (after.Status, OrderFlow.Round(after.ReversedAmount)));
         Assert.Equal(before.Notes, after.Notes);
     }
@@ -198,14 +195,14 @@ public class OrderEventTests
     public async Task Refunded_WithReverseOnRefundOff_KeepsTheAccrual()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.ConfigureAsync(host, s => s.ReverseOnRefund = false);
+        await host.AddSalespersonAsync(John, 10m);
+        await host.ConfigureAsync(s => s.ReverseOnRefund = false);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
 
         await host.OrderActionAsync(orderId, "Refund", 342m);
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.Accrued, 0m), (row.Status, row.ReversedAmount));
     }
 
@@ -213,14 +210,14 @@ public class OrderEventTests
     public async Task Refunded_PartlyThenCancelled_ReversesTheRestOnCancellation()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
 
         await host.OrderActionAsync(orderId, "Cancel");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.Reversed, 27m), (row.Status, OrderFlow.Round(row.ReversedAmount)));
         Assert.Equal("order cancelled: reversed to 100% of 27.00", OrderFlow.Notes(row).Last());
     }
@@ -229,7 +226,7 @@ public class OrderEventTests
     public async Task Reversal_OfAPaidOutRow_KeepsItPaidOutAndLeavesAPendingAdjustment()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        var john = await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
         await using (var scope = host.Scope())
@@ -241,13 +238,13 @@ public class OrderEventTests
 
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.PaidOut, 6.75m, 0m), (row.Status, OrderFlow.Round(row.ReversedAmount), row.ReversedAmountSettled));
         Assert.Equal(6.75m, OrderFlow.Round((await OrderFlow.TotalsAsync(host, john)).PendingAdjustments));
 
         await host.OrderActionAsync(orderId, "Cancel");
 
-        row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((CommissionStatus.PaidOut, 27m), (row.Status, OrderFlow.Round(row.ReversedAmount)));
         Assert.Equal(27m, OrderFlow.Round((await OrderFlow.TotalsAsync(host, john)).PendingAdjustments));
     }
@@ -256,7 +253,7 @@ public class OrderEventTests
     public async Task Reversal_InASpanishStore_WritesTheAuditNoteInSpanish()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         await using (var scope = host.Scope())
         {
             var spanish = host.Get<IRepository<Language>>(scope).Table.Single(l => l.UniqueSeoCode == "es");
@@ -271,7 +268,7 @@ public class OrderEventTests
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
         await host.OrderActionAsync(orderId, "Cancel");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal(new[]
         {
             "reembolso de 85,50: revertida al 25 % de 27,00",
@@ -283,7 +280,7 @@ public class OrderEventTests
     public async Task ConsumerFailure_IsLoggedAndNeverReachesTheOrder()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var pending = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         var accrued = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(accrued, "MarkPaid");
@@ -316,9 +313,9 @@ public class OrderEventTests
             Assert.All(errors, l => Assert.Contains("ledger closed", l.FullMessage));
         }
 
-        Assert.Empty(await OrderFlow.RowsAsync(host, placed));
-        Assert.Equal(CommissionStatus.Pending, Assert.Single(await OrderFlow.RowsAsync(host, pending)).Status);
-        var untouched = Assert.Single(await OrderFlow.RowsAsync(host, accrued));
+        Assert.Empty(await host.RowsAsync(placed));
+        Assert.Equal(CommissionStatus.Pending, Assert.Single(await host.RowsAsync(pending)).Status);
+        var untouched = Assert.Single(await host.RowsAsync(accrued));
         Assert.Equal((CommissionStatus.Accrued, 0m), (untouched.Status, untouched.ReversedAmount));
     }
 
@@ -328,14 +325,14 @@ public class OrderEventTests
     public async Task Attribution_PosValueUnderTheConfiguredKey_PicksThatSalesperson()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.ConfigureAsync(host, s => s.PosCustomValueKey = "Till.Seller");
+        var john = await host.AddSalespersonAsync(John, 10m);
+        await host.ConfigureAsync(s => s.PosCustomValueKey = "Till.Seller");
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
 
         await using (var scope = host.Scope())
             Assert.Contains("<key>Till.Seller</key>", (await host.Get<IRepository<Order>>(scope).GetByIdAsync(orderId)).CustomValuesXml);
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, AttributionSource.PosCashier), (row.SalespersonId, row.AttributionSource));
     }
 
@@ -343,10 +340,10 @@ public class OrderEventTests
     public async Task Attribution_PosValueUnderAnotherKey_IsNotRead()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
+        await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         // The store now reads another key than the one the order was written with.
-        await OrderFlow.ConfigureAsync(host, s => s.PosCustomValueKey = "Till.Seller");
+        await host.ConfigureAsync(s => s.PosCustomValueKey = "Till.Seller");
         await using (var scope = host.Scope())
         {
             var commissions = host.Get<IRepository<OrderCommission>>(scope);
@@ -355,16 +352,16 @@ public class OrderEventTests
 
         await host.OrderActionAsync(orderId, "MarkPaid");
 
-        Assert.Empty(await OrderFlow.RowsAsync(host, orderId));
+        Assert.Empty(await host.RowsAsync(orderId));
     }
 
     [Fact]
     public async Task Attribution_PosCustomerInACommissionedRole_IsRegisteredAsAnEarnerOnTheFly()
     {
         using var host = new TestHost();
-        var staff = await OrderFlow.GiveRoleAsync(host, Maria, "Sales staff");
-        await OrderFlow.AddRoleCommissionAsync(host, staff, 4m);
-        await OrderFlow.ConfigureAsync(host, s => s.AccrualTrigger = AccrualTrigger.OnPlaced);
+        var staff = await host.GiveRoleAsync(Maria, "Sales staff");
+        await host.AddRoleCommissionAsync(staff, 4m);
+        await host.ConfigureAsync(s => s.AccrualTrigger = AccrualTrigger.OnPlaced);
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(Maria));
 
@@ -373,11 +370,11 @@ public class OrderEventTests
             var earner = Assert.Single(host.Get<IRepository<Salesperson>>(scope).Table.ToList());
             Assert.Equal((host.CustomerId(Maria), "Maria Garcia", 0, (decimal?)null, true),
                 (earner.CustomerId, earner.DisplayName, earner.StoreId, earner.DefaultCommissionPercent, earner.Active));
-            var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+            var row = Assert.Single(await host.RowsAsync(orderId));
             Assert.Equal((earner.Id, AttributionSource.PosCashier, CommissionStatus.Accrued), (row.SalespersonId, row.AttributionSource, row.Status));
             // 4 % of the bases 90 and 180.
             Assert.Equal(10.8m, OrderFlow.Round(row.Amount));
-            Assert.All(await OrderFlow.LinesAsync(host, row.Id), l => Assert.Equal((4m, CommissionRateSource.Role), (l.PercentApplied, l.RateSource)));
+            Assert.All(await host.LinesAsync(row.Id), l => Assert.Equal((4m, CommissionRateSource.Role), (l.PercentApplied, l.RateSource)));
         }
 
         // A second order finds the registered earner instead of registering again.
@@ -390,10 +387,10 @@ public class OrderEventTests
     public async Task Attribution_PosCustomerInACommissionedRole_WhenTheTrialHasNoRoomLeft_IsRegisteredInactiveAndEarnsNothing()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.AddSalespersonAsync(host, "wei.chen@example.com", 10m);
-        var staff = await OrderFlow.GiveRoleAsync(host, Maria, "Sales staff");
-        await OrderFlow.AddRoleCommissionAsync(host, staff, 4m);
+        await host.AddSalespersonAsync(John, 10m);
+        await host.AddSalespersonAsync("wei.chen@example.com", 10m);
+        var staff = await host.GiveRoleAsync(Maria, "Sales staff");
+        await host.AddRoleCommissionAsync(staff, 4m);
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(Maria));
         var again = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(Maria));
@@ -404,22 +401,22 @@ public class OrderEventTests
             Assert.False(earner.Active);
         }
 
-        Assert.Empty(await OrderFlow.RowsAsync(host, orderId));
-        Assert.Empty(await OrderFlow.RowsAsync(host, again));
+        Assert.Empty(await host.RowsAsync(orderId));
+        Assert.Empty(await host.RowsAsync(again));
     }
 
     [Fact]
     public async Task Attribution_PosCustomerWithoutARoleCommission_IsNotRegisteredAndTheNextSourceApplies()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m, isDefaultForStore: true);
-        await OrderFlow.ConfigureAsync(host, s => s.AutoAttributeStoreDefault = true);
+        var john = await host.AddSalespersonAsync(John, 10m, isDefaultForStore: true);
+        await host.ConfigureAsync(s => s.AutoAttributeStoreDefault = true);
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(Maria));
 
         await using (var scope = host.Scope())
             Assert.Equal(new[] { john }, host.Get<IRepository<Salesperson>>(scope).Table.Select(s => s.Id).ToArray());
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, AttributionSource.StoreDefault), (row.SalespersonId, row.AttributionSource));
     }
 
@@ -427,14 +424,14 @@ public class OrderEventTests
     public async Task Attribution_Affiliate_MapsToItsSalespersonOnlyWhenTheSettingIsOn()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m, affiliateId: 1);
+        var john = await host.AddSalespersonAsync(John, 10m, affiliateId: 1);
 
         var unmapped = await OrderFlow.PlaceStandardOrderAsync(host, affiliateId: 1);
-        await OrderFlow.ConfigureAsync(host, s => s.MapAffiliateToSalesperson = true);
+        await host.ConfigureAsync(s => s.MapAffiliateToSalesperson = true);
         var mapped = await OrderFlow.PlaceStandardOrderAsync(host, affiliateId: 1);
 
-        Assert.Empty(await OrderFlow.RowsAsync(host, unmapped));
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, mapped));
+        Assert.Empty(await host.RowsAsync(unmapped));
+        var row = Assert.Single(await host.RowsAsync(mapped));
         Assert.Equal((john, AttributionSource.AffiliateMap), (row.SalespersonId, row.AttributionSource));
     }
 
@@ -442,14 +439,14 @@ public class OrderEventTests
     public async Task Attribution_StoreDefault_AppliesOnlyWhenTheSettingIsOn()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m, isDefaultForStore: true);
+        var john = await host.AddSalespersonAsync(John, 10m, isDefaultForStore: true);
 
         var plain = await OrderFlow.PlaceStandardOrderAsync(host);
-        await OrderFlow.ConfigureAsync(host, s => s.AutoAttributeStoreDefault = true);
+        await host.ConfigureAsync(s => s.AutoAttributeStoreDefault = true);
         var defaulted = await OrderFlow.PlaceStandardOrderAsync(host);
 
-        Assert.Empty(await OrderFlow.RowsAsync(host, plain));
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, defaulted));
+        Assert.Empty(await host.RowsAsync(plain));
+        var row = Assert.Single(await host.RowsAsync(defaulted));
         Assert.Equal((john, AttributionSource.StoreDefault), (row.SalespersonId, row.AttributionSource));
     }
 
@@ -457,13 +454,13 @@ public class OrderEventTests
     public async Task Attribution_PosValue_ComesBeforeTheAffiliateAndTheStoreDefault()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m);
-        await OrderFlow.AddSalespersonAsync(host, Maria, 5m, affiliateId: 1, isDefaultForStore: true);
-        await OrderFlow.ConfigureAsync(host, s => (s.MapAffiliateToSalesperson, s.AutoAttributeStoreDefault) = (true, true));
+        var john = await host.AddSalespersonAsync(John, 10m);
+        await host.AddSalespersonAsync(Maria, 5m, affiliateId: 1, isDefaultForStore: true);
+        await host.ConfigureAsync(s => (s.MapAffiliateToSalesperson, s.AutoAttributeStoreDefault) = (true, true));
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, affiliateId: 1, pos: host.CustomerId(John));
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, AttributionSource.PosCashier), (row.SalespersonId, row.AttributionSource));
     }
 
@@ -471,13 +468,13 @@ public class OrderEventTests
     public async Task Attribution_Affiliate_ComesBeforeTheStoreDefault()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m, affiliateId: 1);
-        await OrderFlow.AddSalespersonAsync(host, Maria, 5m, isDefaultForStore: true);
-        await OrderFlow.ConfigureAsync(host, s => (s.MapAffiliateToSalesperson, s.AutoAttributeStoreDefault) = (true, true));
+        var john = await host.AddSalespersonAsync(John, 10m, affiliateId: 1);
+        await host.AddSalespersonAsync(Maria, 5m, isDefaultForStore: true);
+        await host.ConfigureAsync(s => (s.MapAffiliateToSalesperson, s.AutoAttributeStoreDefault) = (true, true));
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, affiliateId: 1);
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, AttributionSource.AffiliateMap), (row.SalespersonId, row.AttributionSource));
     }
 
@@ -485,16 +482,16 @@ public class OrderEventTests
     public async Task Attribution_TheLiveLedgerRow_ComesFirstWhenTheTriggerFires()
     {
         using var host = new TestHost();
-        var john = await OrderFlow.AddSalespersonAsync(host, John, 10m, affiliateId: 1);
-        await OrderFlow.AddSalespersonAsync(host, Maria, 5m, isDefaultForStore: true);
-        await OrderFlow.ConfigureAsync(host, s => s.MapAffiliateToSalesperson = true);
+        var john = await host.AddSalespersonAsync(John, 10m, affiliateId: 1);
+        await host.AddSalespersonAsync(Maria, 5m, isDefaultForStore: true);
+        await host.ConfigureAsync(s => s.MapAffiliateToSalesperson = true);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, affiliateId: 1);
 
         // Between placing and paying the store stops mapping affiliates and turns to its default salesperson.
-        await OrderFlow.ConfigureAsync(host, s => (s.MapAffiliateToSalesperson, s.AutoAttributeStoreDefault) = (false, true));
+        await host.ConfigureAsync(s => (s.MapAffiliateToSalesperson, s.AutoAttributeStoreDefault) = (false, true));
         await host.OrderActionAsync(orderId, "MarkPaid");
 
-        var row = Assert.Single(await OrderFlow.RowsAsync(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, AttributionSource.AffiliateMap, CommissionStatus.Accrued, 27m),
             (row.SalespersonId, row.AttributionSource, row.Status, OrderFlow.Round(row.Amount)));
     }
@@ -503,98 +500,23 @@ public class OrderEventTests
     public async Task Attribution_WithNoSource_WritesNoRow()
     {
         using var host = new TestHost();
-        await OrderFlow.AddSalespersonAsync(host, John, 10m, affiliateId: 1, isDefaultForStore: true);
+        await host.AddSalespersonAsync(John, 10m, affiliateId: 1, isDefaultForStore: true);
 
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host);
         await host.OrderActionAsync(orderId, "MarkPaid");
         await host.OrderActionAsync(orderId, "Complete");
 
-        Assert.Empty(await OrderFlow.RowsAsync(host, orderId));
+        Assert.Empty(await host.RowsAsync(orderId));
         await using var scope = host.Scope();
         Assert.DoesNotContain(host.Get<IRepository<Log>>(scope).Table.ToList(), l => l.LogLevel == "Error");
     }
 }
 
 /// <summary>
-/// The steps a store owner takes on the admin pages, and the ledger read back from the database.
+/// The standard order of the ledger tests, and the ledger's totals, notes and amounts as they read them.
 /// </summary>
 internal static class OrderFlow
 {
-    private static string Text(decimal value) => value.ToString(CultureInfo.InvariantCulture);
-
-    /// <summary>
-    /// Changes the store's commission settings as saved for all stores.
-    /// </summary>
-    public static async Task ConfigureAsync(TestHost host, Action<SalesCommissionsSettings> change)
-    {
-        await using var scope = host.Scope();
-        var settingService = host.Get<ISettingService>(scope);
-        var settings = await settingService.LoadSettingAsync<SalesCommissionsSettings>();
-        change(settings);
-        await settingService.SaveSettingAsync(settings);
-    }
-
-    /// <summary>
-    /// Adds a salesperson on the plug-in's salesperson page; a null percent leaves the rate to rules and roles.
-    /// </summary>
-    public static async Task<int> AddSalespersonAsync(TestHost host, string email, decimal? percent, int affiliateId = 0, bool isDefaultForStore = false) =>
-        TestHost.RedirectId(await host.PostAsync("/Admin/Salesperson/Create", new Dictionary<string, string>
-        {
-            ["CustomerId"] = host.CustomerId(email).ToString(),
-            ["DisplayName"] = email.Split('@')[0],
-            ["StoreId"] = "0",
-            ["DefaultCommissionPercent"] = percent.HasValue ? Text(percent.Value) : string.Empty,
-            ["AffiliateId"] = affiliateId.ToString(),
-            ["IsDefaultForStore"] = isDefaultForStore.ToString(),
-            ["Active"] = "true"
-        }));
-
-    /// <summary>
-    /// Gives the customer a role (created when missing) and returns the role's id.
-    /// </summary>
-    public static async Task<int> GiveRoleAsync(TestHost host, string email, string roleName)
-    {
-        await using var scope = host.Scope();
-        var roles = host.Get<IRepository<CustomerRole>>(scope);
-        var role = roles.Table.FirstOrDefault(r => r.Name == roleName);
-        if (role == null)
-        {
-            role = new CustomerRole { Name = roleName, SystemName = roleName.Replace(" ", string.Empty) };
-            await roles.InsertAsync(role);
-        }
-
-        await host.Get<IRepository<CustomerCustomerRoleMapping>>(scope)
-            .InsertAsync(new CustomerCustomerRoleMapping { CustomerId = host.CustomerId(email), CustomerRoleId = role.Id });
-        return role.Id;
-    }
-
-    /// <summary>
-    /// Adds a role commission on the plug-in's role commission page.
-    /// </summary>
-    public static async Task AddRoleCommissionAsync(TestHost host, int roleId, decimal percent, int priority = 0) =>
-        TestHost.RedirectId(await host.PostAsync("/Admin/RoleCommission/Create", new Dictionary<string, string>
-        {
-            ["CustomerRoleId"] = roleId.ToString(),
-            ["Percent"] = Text(percent),
-            ["Priority"] = priority.ToString(),
-            ["Active"] = "true"
-        }, "/Admin/RoleCommission/Create"));
-
-    /// <summary>
-    /// Adds an override rule on the plug-in's rule page: a product by SKU, or a category by id.
-    /// </summary>
-    public static async Task AddRuleAsync(TestHost host, decimal percent, string sku = null, int categoryId = 0, int salespersonId = 0, int priority = 0) =>
-        TestHost.RedirectId(await host.PostAsync("/Admin/CommissionRule/Create", new Dictionary<string, string>
-        {
-            ["SalespersonId"] = salespersonId.ToString(),
-            ["ScopeId"] = sku != null ? "10" : "20",
-            ["ProductSkuOrId"] = sku ?? string.Empty,
-            ["CategoryId"] = categoryId.ToString(),
-            ["Percent"] = Text(percent),
-            ["Priority"] = priority.ToString(),
-            ["Active"] = "true"
-        }, "/Admin/CommissionRule/Create"));
-
     /// <summary>
     /// Places the standard order on the host's order page for Anna Novak: 4 × MOUSE-01 at 25 (100 excl. tax, cost
     /// 10 each) and 5 × BOOK-CS at 40 (200 excl. tax, cost 15 each), 20 % tax (lines 120 and 240 incl. tax),
@@ -603,24 +525,6 @@ internal static class OrderFlow
     public static Task<int> PlaceStandardOrderAsync(TestHost host, int affiliateId = 0, int pos = 0) =>
         host.PlaceOrderAsync("anna.novak@example.com", new Dictionary<string, int> { ["MOUSE-01"] = 4, ["BOOK-CS"] = 5 },
             shipping: 12m, discount: 30m, taxRate: 20m, affiliateId: affiliateId, posValue: pos > 0 ? pos.ToString() : null);
-
-    /// <summary>
-    /// The order's ledger rows, oldest first.
-    /// </summary>
-    public static async Task<IList<OrderCommission>> RowsAsync(TestHost host, int orderId)
-    {
-        await using var scope = host.Scope();
-        return host.Get<IRepository<OrderCommission>>(scope).Table.Where(c => c.OrderId == orderId).OrderBy(c => c.Id).ToList();
-    }
-
-    /// <summary>
-    /// A ledger row's lines, in order item order.
-    /// </summary>
-    public static async Task<IList<OrderCommissionLine>> LinesAsync(TestHost host, int orderCommissionId)
-    {
-        await using var scope = host.Scope();
-        return host.Get<IRepository<OrderCommissionLine>>(scope).Table.Where(l => l.OrderCommissionId == orderCommissionId).OrderBy(l => l.OrderItemId).ToList();
-    }
 
     /// <summary>
     /// Runs SQL statements on the host's database.

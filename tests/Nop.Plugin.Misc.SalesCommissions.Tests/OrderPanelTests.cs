@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Nop.Core.Domain.Customers;
 using Nop.Data;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
 
@@ -7,6 +6,9 @@ namespace Nop.Plugin.Misc.SalesCommissions.Tests;
 
 public class OrderPanelTests
 {
+    /// <summary>
+    /// The panel tests' order: 90.00 before tax.
+    /// </summary>
     private static readonly Dictionary<string, int> Items = new() { ["MOUSE-01"] = 2, ["BOOK-CS"] = 1 };
 
     /// <summary>
@@ -22,22 +24,6 @@ public class OrderPanelTests
 
     private static Task<string> AssignAsync(TestHost host, int orderId, int salespersonId, string email = "") =>
         PanelPostAsync(host, "Assign", orderId, new() { ["salespersonId"] = salespersonId.ToString(), ["customerEmail"] = email });
-
-    private static List<OrderCommission> Rows(TestHost host, int orderId)
-    {
-        using var scope = host.Scope();
-        return host.Get<IRepository<OrderCommission>>(scope).Table.Where(c => c.OrderId == orderId).OrderBy(c => c.Id).ToList();
-    }
-
-    /// <summary>
-    /// A paid order of 90.00 attributed to the salesperson's customer at the till, so its commission is accrued.
-    /// </summary>
-    private static async Task<int> AccruedOrderAsync(TestHost host, string salespersonEmail)
-    {
-        var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items, posValue: host.CustomerId(salespersonEmail).ToString());
-        await host.OrderActionAsync(orderId, "MarkPaid");
-        return orderId;
-    }
 
     [Fact]
     public async Task OrderPage_ShowsThePanel_WithNoCommissionOrTheAccruedOne_AndItsForms()
@@ -58,7 +44,7 @@ public class OrderPanelTests
         var before = page[..page.IndexOf("sales-commissions-order-panel")];
         Assert.Equal(Regex.Matches(before, "<form").Count, Regex.Matches(before, "</form>").Count);
 
-        page = await host.GetStringAsync($"/Admin/Order/Edit/{await AccruedOrderAsync(host, "john.smith@example.com")}");
+        page = await host.GetStringAsync($"/Admin/Order/Edit/{await host.PaidOrderAsync("john.smith@example.com", Items, "wei.chen@example.com")}");
 
         Assert.Contains("<dd>john.smith</dd>", page);
         Assert.Contains("<dd>$9.00</dd>", page);
@@ -78,7 +64,7 @@ public class OrderPanelTests
         var page = await AssignAsync(host, orderId, john);
 
         Assert.Contains("The salesperson has been assigned.", page);
-        var row = Assert.Single(Rows(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, CommissionStatus.Accrued, AttributionSource.Manual, 9m), (row.SalespersonId, row.Status, row.AttributionSource, row.Amount));
     }
 
@@ -87,14 +73,7 @@ public class OrderPanelTests
     {
         using var host = new TestHost();
         var anna = host.CustomerId("anna.novak@example.com");
-        var role = new CustomerRole { Name = "Sales reps", SystemName = "SalesReps" };
-        await using (var scope = host.Scope())
-        {
-            await host.Get<IRepository<CustomerRole>>(scope).InsertAsync(role);
-            await host.Get<IRepository<CustomerCustomerRoleMapping>>(scope).InsertAsync(new CustomerCustomerRoleMapping { CustomerId = anna, CustomerRoleId = role.Id });
-        }
-        await host.PostAsync("/Admin/RoleCommission/Create", new Dictionary<string, string>
-            { ["CustomerRoleId"] = role.Id.ToString(), ["Percent"] = "12", ["Priority"] = "0", ["Active"] = "true" }, "/Admin/RoleCommission/Create");
+        await host.AddRoleCommissionAsync(await host.GiveRoleAsync("anna.novak@example.com", "Sales reps"), 12m);
         var orderId = await host.PlaceOrderAsync("wei.chen@example.com", Items);
 
         var page = await AssignAsync(host, orderId, 0, " anna.novak@example.com ");
@@ -103,7 +82,7 @@ public class OrderPanelTests
         Salesperson salesperson;
         await using (var scope = host.Scope())
             salesperson = host.Get<IRepository<Salesperson>>(scope).Table.Single(s => s.CustomerId == anna);
-        var row = Assert.Single(Rows(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((salesperson.Id, CommissionStatus.Pending), (row.SalespersonId, row.Status));
     }
 
@@ -112,7 +91,7 @@ public class OrderPanelTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
-        var orderId = await AccruedOrderAsync(host, "john.smith@example.com");
+        var orderId = await host.PaidOrderAsync("john.smith@example.com", Items, "wei.chen@example.com");
         await host.OrderActionAsync(orderId, "Refund", 45);
         await host.PostAsync("/Admin/Salesperson/Edit", new Dictionary<string, string>
         {
@@ -123,7 +102,7 @@ public class OrderPanelTests
         var page = await PanelPostAsync(host, "Recompute", orderId);
 
         Assert.Contains("The commission has been recomputed.", page);
-        var row = Assert.Single(Rows(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((18m, 9m, CommissionStatus.PartiallyReversed), (row.Amount, row.ReversedAmount, row.Status));
         Assert.EndsWith("recomputed from live order lines", row.Notes);
     }
@@ -138,7 +117,7 @@ public class OrderPanelTests
 
         await AssignAsync(host, orderId, maria);
 
-        var row = Assert.Single(Rows(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((maria, CommissionStatus.Pending, AttributionSource.Manual), (row.SalespersonId, row.Status, row.AttributionSource));
     }
 
@@ -148,11 +127,11 @@ public class OrderPanelTests
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
         var maria = await host.AddSalespersonAsync("maria.garcia@example.com", 5);
-        var orderId = await AccruedOrderAsync(host, "john.smith@example.com");
+        var orderId = await host.PaidOrderAsync("john.smith@example.com", Items, "wei.chen@example.com");
 
         await AssignAsync(host, orderId, maria);
 
-        var rows = Rows(host, orderId);
+        var rows = await host.RowsAsync(orderId);
         Assert.Equal(2, rows.Count);
         Assert.Equal((john, CommissionStatus.Reversed, 9m), (rows[0].SalespersonId, rows[0].Status, rows[0].ReversedAmount));
         Assert.EndsWith($"reassigned to salesperson #{maria}", rows[0].Notes);
@@ -165,7 +144,7 @@ public class OrderPanelTests
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync("john.smith@example.com", 10);
         var maria = await host.AddSalespersonAsync("maria.garcia@example.com", 5);
-        var orderId = await AccruedOrderAsync(host, "john.smith@example.com");
+        var orderId = await host.PaidOrderAsync("john.smith@example.com", Items, "wei.chen@example.com");
         await using (var scope = host.Scope())
         {
             var repository = host.Get<IRepository<OrderCommission>>(scope);
@@ -178,7 +157,7 @@ public class OrderPanelTests
 
         Assert.Contains("already paid to the salesperson in a payout and cannot be reassigned.", page);
         Assert.Contains("Paid to the salesperson in a payout.", page);
-        var row = Assert.Single(Rows(host, orderId));
+        var row = Assert.Single(await host.RowsAsync(orderId));
         Assert.Equal((john, CommissionStatus.PaidOut), (row.SalespersonId, row.Status));
     }
 
@@ -191,6 +170,6 @@ public class OrderPanelTests
 
         Assert.Contains("No active salesperson matches.", await AssignAsync(host, orderId, 0));
         Assert.Contains("Only an earned commission (not yet paid to the salesperson) can be recomputed.", await PanelPostAsync(host, "Recompute", orderId));
-        Assert.Empty(Rows(host, orderId));
+        Assert.Empty(await host.RowsAsync(orderId));
     }
 }

@@ -15,13 +15,6 @@ public class PayoutTests
 
     private static readonly string Today = DateTime.Now.ToString("yyyy-MM-dd");
 
-    private static async Task<int> PaidOrderAsync(TestHost host, string seller, string sku, int quantity)
-    {
-        var orderId = await host.PlaceOrderAsync("anna.novak@example.com", new Dictionary<string, int> { [sku] = quantity }, posValue: host.CustomerId(seller).ToString());
-        await host.OrderActionAsync(orderId, "MarkPaid");
-        return orderId;
-    }
-
     private static Task<HttpResponseMessage> PostCreateAsync(TestHost host, int salespersonId, string button, string start, string end) =>
         host.PostAsync(CreateUrl, new Dictionary<string, string>
         {
@@ -60,10 +53,10 @@ public class PayoutTests
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
         await host.AddSalespersonAsync(Maria, 5m);
-        await PaidOrderAsync(host, John, "LAPTOP-14", 1);
-        var mouse = await PaidOrderAsync(host, John, "MOUSE-01", 2);
+        await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
+        var mouse = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
         await host.OrderActionAsync(mouse, "Refund", 25m);
-        await PaidOrderAsync(host, Maria, "BOOK-CS", 2);
+        await host.PaidOrderAsync(Maria, new() { ["BOOK-CS"] = 2 });
 
         Assert.Equal(new[] { "2", "$122.50", "$0.00", "$122.50" }, await PreviewAsync(host, john));
         var id = await CreateAsync(host, john);
@@ -90,9 +83,9 @@ public class PayoutTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
-        await PaidOrderAsync(host, John, "LAPTOP-14", 1);
-        var earlier = await PaidOrderAsync(host, John, "MOUSE-01", 2);
-        var otherStore = await PaidOrderAsync(host, John, "BOOK-CS", 1);
+        await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
+        var earlier = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
+        var otherStore = await host.PaidOrderAsync(John, new() { ["BOOK-CS"] = 1 });
         await host.PlaceOrderAsync("anna.novak@example.com", new Dictionary<string, int> { ["BOOK-DATA"] = 1 }, posValue: host.CustomerId(John).ToString());
         await using (var scope = host.Scope())
         {
@@ -117,7 +110,7 @@ public class PayoutTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
-        await PaidOrderAsync(host, John, "LAPTOP-14", 1);
+        await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
         var id = await CreateAsync(host, john);
         Assert.Equal("0", (await PreviewAsync(host, john))[0]);
 
@@ -134,12 +127,12 @@ public class PayoutTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
-        var laptop = await PaidOrderAsync(host, John, "LAPTOP-14", 1);
-        var mouse = await PaidOrderAsync(host, John, "MOUSE-01", 2);
+        var laptop = await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
+        var mouse = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
         await ActAsync(host, await CreateAsync(host, john), "MarkPaid", "R1");
         await host.OrderActionAsync(laptop, "Refund", 120m);
         await host.OrderActionAsync(mouse, "Refund", 10m);
-        await PaidOrderAsync(host, John, "BOOK-DATA", 2);
+        await host.PaidOrderAsync(John, new() { ["BOOK-DATA"] = 2 });
 
         Assert.Equal(new[] { "1", "$11.00", "$13.00", "$0.00" }, await PreviewAsync(host, john));
         var id = await CreateAsync(host, john);
@@ -157,10 +150,10 @@ public class PayoutTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
-        await PaidOrderAsync(host, John, "LAPTOP-14", 1);
+        await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
         var paid = await CreateAsync(host, john);
         await ActAsync(host, paid, "MarkPaid", "R1");
-        await PaidOrderAsync(host, John, "MOUSE-01", 2);
+        await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
         var voided = await CreateAsync(host, john);
         await ActAsync(host, voided, "Void");
 

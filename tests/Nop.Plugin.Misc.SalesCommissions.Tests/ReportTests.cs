@@ -12,13 +12,6 @@ public class ReportTests
     private const string John = "john.smith@example.com";
     private const string Maria = "maria.garcia@example.com";
 
-    private static async Task<int> PaidOrderAsync(TestHost host, string seller, string sku, int quantity)
-    {
-        var orderId = await host.PlaceOrderAsync("anna.novak@example.com", new Dictionary<string, int> { [sku] = quantity }, posValue: host.CustomerId(seller).ToString());
-        await host.OrderActionAsync(orderId, "MarkPaid");
-        return orderId;
-    }
-
     private static Dictionary<string, string> Filter(int salespersonId = 0, int statusId = 0, string from = "", string to = "") => new()
     {
         ["SearchSalespersonId"] = salespersonId.ToString(),
@@ -70,8 +63,8 @@ public class ReportTests
         using var host = new TestHost();
         await host.AddSalespersonAsync(John, 10m);
         var maria = await host.AddSalespersonAsync(Maria, 5m);
-        await PaidOrderAsync(host, John, "LAPTOP-14", 1);
-        var order = await PaidOrderAsync(host, Maria, "BOOK-CS", 2);
+        await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
+        var order = await host.PaidOrderAsync(Maria, new() { ["BOOK-CS"] = 2 });
 
         var page = await host.GetStringAsync(IndexUrl);
         var list = await JsonAsync(host, "List", Filter(maria));
@@ -91,10 +84,10 @@ public class ReportTests
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
         await host.AddSalespersonAsync(Maria, 5m);
-        var laptop = await PaidOrderAsync(host, John, "LAPTOP-14", 1);
-        var mouse = await PaidOrderAsync(host, John, "MOUSE-01", 2);
+        var laptop = await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
+        var mouse = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
         await host.OrderActionAsync(mouse, "Refund", 25m);
-        await PaidOrderAsync(host, Maria, "BOOK-CS", 2);
+        await host.PaidOrderAsync(Maria, new() { ["BOOK-CS"] = 2 });
 
         var lines = await CsvLinesAsync(host, Filter(john));
 
@@ -113,7 +106,7 @@ public class ReportTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
-        await PaidOrderAsync(host, John, "LAPTOP-14", 1);
+        await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
 
         var response = await PostAsync(host, "ExportPdf", Filter(john));
 
@@ -129,14 +122,14 @@ public class ReportTests
     {
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
-        var paid = await PaidOrderAsync(host, John, "LAPTOP-14", 1);
+        var paid = await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 });
         await PayoutAsync(host, john, markPaid: true);
         await host.OrderActionAsync(paid, "Refund", 120m);
-        await PaidOrderAsync(host, John, "BOOK-DATA", 2);
+        await host.PaidOrderAsync(John, new() { ["BOOK-DATA"] = 2 });
         await PayoutAsync(host, john, markPaid: false);
-        var partial = await PaidOrderAsync(host, John, "MOUSE-01", 2);
+        var partial = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
         await host.OrderActionAsync(partial, "Refund", 25m);
-        var cancelled = await PaidOrderAsync(host, John, "BOOK-CS", 1);
+        var cancelled = await host.PaidOrderAsync(John, new() { ["BOOK-CS"] = 1 });
         await host.OrderActionAsync(cancelled, "Cancel");
         await host.PlaceOrderAsync("anna.novak@example.com", new Dictionary<string, int> { ["BOOK-CS"] = 1 }, posValue: host.CustomerId(John).ToString());
 
@@ -154,9 +147,9 @@ public class ReportTests
         await host.AddSalespersonAsync(John, 10m);
         var created = new Dictionary<int, DateTime>
         {
-            [await PaidOrderAsync(host, John, "BOOK-CS", 1)] = new(2024, 3, 9, 23, 59, 0),
-            [await PaidOrderAsync(host, John, "LAPTOP-14", 1)] = new(2024, 3, 10, 23, 59, 30),
-            [await PaidOrderAsync(host, John, "MOUSE-01", 2)] = new(2024, 3, 11, 0, 0, 30)
+            [await host.PaidOrderAsync(John, new() { ["BOOK-CS"] = 1 })] = new(2024, 3, 9, 23, 59, 0),
+            [await host.PaidOrderAsync(John, new() { ["LAPTOP-14"] = 1 })] = new(2024, 3, 10, 23, 59, 30),
+            [await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 })] = new(2024, 3, 11, 0, 0, 30)
         };
         await using (var scope = host.Scope())
         {

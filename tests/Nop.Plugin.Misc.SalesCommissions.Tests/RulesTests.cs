@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
-using static Nop.Plugin.Misc.SalesCommissions.Tests.SalespeopleTests;
 
 namespace Nop.Plugin.Misc.SalesCommissions.Tests;
 
@@ -10,17 +9,17 @@ public class RulesTests
     #region Utilities
 
     private static Task<string> RoleCommissionAsync(TestHost host, string url, string roleId, string percent, string id = "0") =>
-        SubmitAsync(host, url, new() { ["Id"] = id, ["CustomerRoleId"] = roleId, ["Percent"] = percent, ["Priority"] = "0", ["Active"] = "true" });
+        host.SubmitAsync(url, new() { ["Id"] = id, ["CustomerRoleId"] = roleId, ["Percent"] = percent, ["Priority"] = "0", ["Active"] = "true" });
 
     private static Task<string> RuleAsync(TestHost host, string scopeId, string reference, string categoryId = "0", string salespersonId = "0") =>
-        SubmitAsync(host, "/Admin/CommissionRule/Create", new()
+        host.SubmitAsync("/Admin/CommissionRule/Create", new()
         {
             ["SalespersonId"] = salespersonId, ["ScopeId"] = scopeId, ["ProductSkuOrId"] = reference, ["CategoryId"] = categoryId,
             ["Percent"] = "10", ["Priority"] = "0", ["Active"] = "true"
         });
 
     private static async Task<string[]> TargetsAsync(TestHost host, string salespersonId = "0", string scopeId = "0") =>
-        (await GridAsync(host, "/Admin/CommissionRule/List", new() { ["SearchSalespersonId"] = salespersonId, ["SearchScopeId"] = scopeId }))
+        (await host.GridAsync("/Admin/CommissionRule/List", new() { ["SearchSalespersonId"] = salespersonId, ["SearchScopeId"] = scopeId }))
         .Select(r => r.GetProperty("entityName").GetString()).ToArray();
 
     #endregion
@@ -35,14 +34,14 @@ public class RulesTests
         Assert.Contains("That role already has a commission. Edit the existing one.", await RoleCommissionAsync(host, "/Admin/RoleCommission/Create", "2", "3"));
         await RoleCommissionAsync(host, "/Admin/RoleCommission/Create", "1", "3");
 
-        var rows = await GridAsync(host, "/Admin/RoleCommission/List");
+        var rows = await host.GridAsync("/Admin/RoleCommission/List");
         var registered = rows.Single(r => r.GetProperty("customerRoleName").GetString() == "Registered").GetProperty("id").ToString();
         var administrators = rows.Single(r => r.GetProperty("customerRoleName").GetString() == "Administrators").GetProperty("id").ToString();
         Assert.Contains("That role already has a commission.", await RoleCommissionAsync(host, "/Admin/RoleCommission/Edit", "2", "3", administrators));
         Assert.Contains("The role commission has been updated.", await RoleCommissionAsync(host, "/Admin/RoleCommission/Edit", "2", "6", registered));
 
-        Assert.Contains("The role commission has been deleted.", await SubmitAsync(host, "/Admin/RoleCommission/Delete", new() { ["id"] = administrators }));
-        var left = Assert.Single(await GridAsync(host, "/Admin/RoleCommission/List"));
+        Assert.Contains("The role commission has been deleted.", await host.SubmitAsync("/Admin/RoleCommission/Delete", new() { ["id"] = administrators }));
+        var left = Assert.Single(await host.GridAsync("/Admin/RoleCommission/List"));
         Assert.Equal(6m, left.GetProperty("percent").GetDecimal());
     }
 
@@ -52,9 +51,9 @@ public class RulesTests
         using var host = new TestHost();
         Assert.Equal("[]", await host.GetStringAsync("/Admin/CommissionRule/ProductSearch?term=l"));
         var found = JsonDocument.Parse(await host.GetStringAsync("/Admin/CommissionRule/ProductSearch?term=lap")).RootElement[0];
-        var john = JsonDocument.Parse(await host.GetStringAsync("/Admin/Salesperson/SearchCustomers?term=john")).RootElement[0].GetProperty("value").ToString();
-        await SubmitAsync(host, "/Admin/Salesperson/Create", new() { ["CustomerId"] = john, ["StoreId"] = "0", ["AffiliateId"] = "0", ["Active"] = "true" });
-        var salesperson = (await GridAsync(host, "/Admin/Salesperson/List"))[0].GetProperty("id").ToString();
+        var john = (await host.SearchCustomerAsync("john")).ToString();
+        await host.SubmitAsync("/Admin/Salesperson/Create", new() { ["CustomerId"] = john, ["StoreId"] = "0", ["AffiliateId"] = "0", ["Active"] = "true" });
+        var salesperson = (await host.GridAsync("/Admin/Salesperson/List"))[0].GetProperty("id").ToString();
 
         Assert.Contains("The rule has been added.", await RuleAsync(host, "10", found.GetProperty("sku").GetString(), salespersonId: salesperson));
         Assert.Contains("The rule has been added.", await RuleAsync(host, "20", "", categoryId: "2"));
@@ -63,14 +62,14 @@ public class RulesTests
         Assert.Equal(["Laptop 14\"", "Books"], await TargetsAsync(host, salesperson));
         Assert.Equal(["Books"], await TargetsAsync(host, scopeId: "20"));
 
-        var rule = (await GridAsync(host, "/Admin/CommissionRule/List", new() { ["SearchScopeId"] = "20" }))[0].GetProperty("id").ToString();
-        Assert.Contains("The rule has been updated.", await SubmitAsync(host, "/Admin/CommissionRule/Edit", new()
+        var rule = (await host.GridAsync("/Admin/CommissionRule/List", new() { ["SearchScopeId"] = "20" }))[0].GetProperty("id").ToString();
+        Assert.Contains("The rule has been updated.", await host.SubmitAsync("/Admin/CommissionRule/Edit", new()
         {
             ["Id"] = rule, ["SalespersonId"] = "0", ["ScopeId"] = "10", ["ProductSkuOrId"] = "BOOK-CS", ["Percent"] = "4", ["Priority"] = "0", ["Active"] = "true"
         }));
         Assert.Equal(["Laptop 14\"", "C# in practice"], await TargetsAsync(host));
 
-        Assert.Contains("The rule has been deleted.", await SubmitAsync(host, "/Admin/CommissionRule/Delete", new() { ["id"] = rule }));
+        Assert.Contains("The rule has been deleted.", await host.SubmitAsync("/Admin/CommissionRule/Delete", new() { ["id"] = rule }));
         Assert.Equal(["Laptop 14\""], await TargetsAsync(host));
     }
 

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 
 namespace Nop.Plugin.Misc.SalesCommissions.Tests;
@@ -7,50 +6,22 @@ public class SalespeopleTests
 {
     #region Utilities
 
-    /// <summary>
-    /// The id the customer search offers for the term (its first suggestion).
-    /// </summary>
-    private static async Task<int> CustomerIdAsync(TestHost host, string term) =>
-        JsonDocument.Parse(await host.GetStringAsync($"/Admin/Salesperson/SearchCustomers?term={term}")).RootElement[0].GetProperty("value").GetInt32();
-
-    /// <summary>
-    /// Posts a form and returns the page the user sees next: the redirect target or the re-rendered form.
-    /// </summary>
-    internal static async Task<string> SubmitAsync(TestHost host, string url, Dictionary<string, string> fields)
-    {
-        var response = await host.PostAsync(url, fields);
-        return response.StatusCode == HttpStatusCode.Redirect
-            ? await host.GetStringAsync(response.Headers.Location!.OriginalString)
-            : await response.Content.ReadAsStringAsync();
-    }
-
-    /// <summary>
-    /// The rows of a JSON grid, as the list page's script posts for them.
-    /// </summary>
-    internal static async Task<JsonElement[]> GridAsync(TestHost host, string url, Dictionary<string, string> filters = null)
-    {
-        var fields = new Dictionary<string, string>(filters ?? new()) { ["Page"] = "1", ["PageSize"] = "15" };
-        var response = await host.PostAsync(url, fields);
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("data").EnumerateArray().ToArray();
-    }
-
     private static Task<string> CreateAsync(TestHost host, int customerId, string percent = "", bool active = true, string storeId = "0", bool isDefault = false) =>
-        SubmitAsync(host, "/Admin/Salesperson/Create", new()
+        host.SubmitAsync("/Admin/Salesperson/Create", new()
         {
             ["CustomerId"] = customerId.ToString(), ["DisplayName"] = "", ["StoreId"] = storeId, ["DefaultCommissionPercent"] = percent,
             ["AffiliateId"] = "0", ["Active"] = active.ToString(), ["IsDefaultForStore"] = isDefault.ToString()
         });
 
     private static Task<string> EditAsync(TestHost host, int id, string displayName, string percent, bool active) =>
-        SubmitAsync(host, "/Admin/Salesperson/Edit", new()
+        host.SubmitAsync("/Admin/Salesperson/Edit", new()
         {
             ["Id"] = id.ToString(), ["DisplayName"] = displayName, ["StoreId"] = "0", ["DefaultCommissionPercent"] = percent,
             ["AffiliateId"] = "0", ["Active"] = active.ToString(), ["IsDefaultForStore"] = "false"
         });
 
     private static async Task<JsonElement> RowAsync(TestHost host, string email) =>
-        (await GridAsync(host, "/Admin/Salesperson/List")).Single(r => r.GetProperty("customerEmail").GetString() == email);
+        (await host.GridAsync("/Admin/Salesperson/List")).Single(r => r.GetProperty("customerEmail").GetString() == email);
 
     #endregion
 
@@ -59,10 +30,10 @@ public class SalespeopleTests
     {
         using var host = new TestHost();
         Assert.Equal("[]", await host.GetStringAsync("/Admin/Salesperson/SearchCustomers?term=j"));
-        await SubmitAsync(host, "/Admin/RoleCommission/Create", new() { ["CustomerRoleId"] = "2", ["Percent"] = "5", ["Priority"] = "0", ["Active"] = "true" });
+        await host.SubmitAsync("/Admin/RoleCommission/Create", new() { ["CustomerRoleId"] = "2", ["Percent"] = "5", ["Priority"] = "0", ["Active"] = "true" });
 
-        Assert.Contains("The salesperson has been added.", await CreateAsync(host, await CustomerIdAsync(host, "john"), "7.5"));
-        Assert.Contains("The salesperson has been added.", await CreateAsync(host, await CustomerIdAsync(host, "maria")));
+        Assert.Contains("The salesperson has been added.", await CreateAsync(host, await host.SearchCustomerAsync("john"), "7.5"));
+        Assert.Contains("The salesperson has been added.", await CreateAsync(host, await host.SearchCustomerAsync("maria")));
 
         Assert.Contains("id=\"sc-grid\"", await host.GetStringAsync("/Admin/Salesperson/List"));
         Assert.Equal("7.5% (own rate)", (await RowAsync(host, "john.smith@example.com")).GetProperty("effectiveRateText").GetString());
@@ -76,15 +47,15 @@ public class SalespeopleTests
         Assert.Equal("8% (own rate)", edited.GetProperty("effectiveRateText").GetString());
 
         Assert.Contains("The salesperson has been deleted. Its commission history is kept.",
-            await SubmitAsync(host, "/Admin/Salesperson/Delete", new() { ["id"] = maria.GetProperty("id").ToString() }));
-        Assert.Equal(["john.smith@example.com"], (await GridAsync(host, "/Admin/Salesperson/List")).Select(r => r.GetProperty("customerEmail").GetString()));
+            await host.SubmitAsync("/Admin/Salesperson/Delete", new() { ["id"] = maria.GetProperty("id").ToString() }));
+        Assert.Equal(["john.smith@example.com"], (await host.GridAsync("/Admin/Salesperson/List")).Select(r => r.GetProperty("customerEmail").GetString()));
     }
 
     [Fact]
     public async Task Create_RefusesNoUnknownOrAlreadyRegisteredCustomer_UntilTheProfileIsDeleted()
     {
         using var host = new TestHost();
-        var john = await CustomerIdAsync(host, "john");
+        var john = await host.SearchCustomerAsync("john");
 
         Assert.Contains("Pick a customer from the suggestions.", await CreateAsync(host, 0));
         Assert.Contains("That customer no longer exists. Search and pick again.", await CreateAsync(host, 999));
@@ -92,7 +63,7 @@ public class SalespeopleTests
         Assert.Contains("That customer is already registered as a salesperson.", await CreateAsync(host, john, storeId: "1"));
 
         var id = (await RowAsync(host, "john.smith@example.com")).GetProperty("id").ToString();
-        await SubmitAsync(host, "/Admin/Salesperson/Delete", new() { ["id"] = id });
+        await host.SubmitAsync("/Admin/Salesperson/Delete", new() { ["id"] = id });
         Assert.Contains("The salesperson has been added.", await CreateAsync(host, john));
     }
 
@@ -100,10 +71,10 @@ public class SalespeopleTests
     public async Task TrialCap_HoldsAThirdActivationInactive_AndLeavesActiveProfilesActive()
     {
         using var host = new TestHost();
-        await CreateAsync(host, await CustomerIdAsync(host, "john"));
-        await CreateAsync(host, await CustomerIdAsync(host, "maria"));
+        await CreateAsync(host, await host.SearchCustomerAsync("john"));
+        await CreateAsync(host, await host.SearchCustomerAsync("maria"));
 
-        var third = await CreateAsync(host, await CustomerIdAsync(host, "wei"));
+        var third = await CreateAsync(host, await host.SearchCustomerAsync("wei"));
         Assert.Contains("Trial limit reached (2 active salespeople)", third);
         Assert.Contains("The salesperson has been added.", third);
         var wei = await RowAsync(host, "wei.chen@example.com");
@@ -123,20 +94,20 @@ public class SalespeopleTests
         using var host = new TestHost();
         const string message = "The percentage must be between 0 and 100.";
 
-        Assert.Contains(message, await CreateAsync(host, await CustomerIdAsync(host, "john"), "150"));
-        Assert.Contains(message, await SubmitAsync(host, "/Admin/RoleCommission/Create", new() { ["CustomerRoleId"] = "2", ["Percent"] = "150", ["Priority"] = "0" }));
-        Assert.Contains(message, await SubmitAsync(host, "/Admin/CommissionRule/Create", new() { ["ScopeId"] = "20", ["CategoryId"] = "1", ["Percent"] = "150", ["Priority"] = "0" }));
+        Assert.Contains(message, await CreateAsync(host, await host.SearchCustomerAsync("john"), "150"));
+        Assert.Contains(message, await host.SubmitAsync("/Admin/RoleCommission/Create", new() { ["CustomerRoleId"] = "2", ["Percent"] = "150", ["Priority"] = "0" }));
+        Assert.Contains(message, await host.SubmitAsync("/Admin/CommissionRule/Create", new() { ["ScopeId"] = "20", ["CategoryId"] = "1", ["Percent"] = "150", ["Priority"] = "0" }));
 
-        Assert.Contains("The salesperson has been added.", await CreateAsync(host, await CustomerIdAsync(host, "john"), "100"));
+        Assert.Contains("The salesperson has been added.", await CreateAsync(host, await host.SearchCustomerAsync("john"), "100"));
     }
 
     [Fact]
     public async Task StoreDefault_IsTakenFromTheOtherProfilesOfTheSameStoreOnly()
     {
         using var host = new TestHost();
-        await CreateAsync(host, await CustomerIdAsync(host, "john"), active: false, isDefault: true);
-        await CreateAsync(host, await CustomerIdAsync(host, "maria"), active: false, isDefault: true);
-        await CreateAsync(host, await CustomerIdAsync(host, "wei"), active: false, storeId: "1", isDefault: true);
+        await CreateAsync(host, await host.SearchCustomerAsync("john"), active: false, isDefault: true);
+        await CreateAsync(host, await host.SearchCustomerAsync("maria"), active: false, isDefault: true);
+        await CreateAsync(host, await host.SearchCustomerAsync("wei"), active: false, storeId: "1", isDefault: true);
 
         Assert.False((await RowAsync(host, "john.smith@example.com")).GetProperty("isDefaultForStore").GetBoolean());
         Assert.True((await RowAsync(host, "maria.garcia@example.com")).GetProperty("isDefaultForStore").GetBoolean());
