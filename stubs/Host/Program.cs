@@ -24,6 +24,7 @@ if (string.IsNullOrEmpty(builder.Configuration.GetConnectionString("Nop")))
 builder.Services.AddNopServices(builder.Configuration);
 builder.Services.AddHttpClient("sales-commissions-license-heartbeat")
     .ConfigurePrimaryHttpMessageHandler(() => new RefusingLicenseServerHandler());
+builder.Services.AddHostedService<TaskThread>();
 builder.Services.AddControllersWithViews(options => options.Filters.Add<ValidationActionFilter>())
     .AddApplicationPart(typeof(SalesCommissionsPlugin).Assembly)
     .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)));
