@@ -35,6 +35,7 @@ namespace Nop.Web.Framework
         private readonly IRepository<Language> _languageRepository;
         private readonly IStoreContext _storeContext;
         private Customer _customer;
+        private Language _language;
 
         public WebWorkContext(ICustomerService customerService, IRepository<Language> languageRepository, IStoreContext storeContext)
         {
@@ -53,11 +54,18 @@ namespace Nop.Web.Framework
                 : (await _customerService.GetAllCustomersAsync(customerRoleIds: [role.Id], isActive: true)).OrderBy(c => c.Id).FirstOrDefault();
         }
 
+        /// <summary>
+        /// The current store's default language, else the first published one; read once per scope, as every resource
+        /// lookup asks for it.
+        /// </summary>
         public async Task<Language> GetWorkingLanguageAsync()
         {
+            if (_language != null)
+                return _language;
+
             var store = await _storeContext.GetCurrentStoreAsync();
             var languages = _languageRepository.Table.Where(l => l.Published).OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList();
-            return languages.FirstOrDefault(l => l.Id == store?.DefaultLanguageId) ?? languages.FirstOrDefault();
+            return _language = languages.FirstOrDefault(l => l.Id == store?.DefaultLanguageId) ?? languages.FirstOrDefault();
         }
     }
 

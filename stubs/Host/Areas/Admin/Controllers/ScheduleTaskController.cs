@@ -1,5 +1,4 @@
 // Part of the host stand-in: the admin list of schedule tasks, with "Run now" and the latest log rows.
-using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
