@@ -44,8 +44,17 @@ namespace Nop.Web
         {
             var english = await InsertAsync(provider, new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", DisplayOrder = 1 });
             var spanish = await InsertAsync(provider, new Language { Name = "Español", LanguageCulture = "es-ES", UniqueSeoCode = "es", DisplayOrder = 2 });
-            await InsertAsync(provider, new LocaleStringResource { LanguageId = english.Id, ResourceName = "Admin.Plugins.Saved", ResourceValue = "The plugin settings have been saved." });
-            await InsertAsync(provider, new LocaleStringResource { LanguageId = spanish.Id, ResourceName = "Admin.Plugins.Saved", ResourceValue = "La configuración del plugin se ha guardado." });
+            foreach (var (name, englishText, spanishText) in new[]
+            {
+                ("Admin.Plugins.Saved", "The plugin settings have been saved.", "La configuración del plugin se ha guardado."),
+                ("Admin.Common.Save", "Save", "Guardar"),
+                ("Admin.Common.Search", "Search", "Buscar"),
+                ("Admin.Common.Delete", "Delete", "Eliminar")
+            })
+            {
+                await InsertAsync(provider, new LocaleStringResource { LanguageId = english.Id, ResourceName = name, ResourceValue = englishText });
+                await InsertAsync(provider, new LocaleStringResource { LanguageId = spanish.Id, ResourceName = name, ResourceValue = spanishText });
+            }
             await InsertAsync(provider, new Store { Name = "Demo store", Url = storeUrl, Hosts = "127.0.0.1,localhost", DefaultLanguageId = english.Id });
 
             var administrators = await InsertAsync(provider, new CustomerRole { Name = "Administrators", SystemName = NopCustomerDefaults.AdministratorsRoleName });
