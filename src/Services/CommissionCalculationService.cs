@@ -190,8 +190,9 @@ public class CommissionCalculationService : ICommissionCalculationService
     private async Task<(decimal Percent, CommissionRateSource Source)> ResolveLineRateAsync(
         Salesperson salesperson, decimal? roleRate, int productId, int storeId)
     {
-        // showHidden: false means only visible category mappings take part in rule matching.
-        var productCategories = await _categoryService.GetProductCategoriesByProductIdAsync(productId, showHidden: false);
+        // showHidden: true, so hidden or restricted categories match their rules whoever runs the
+        // computation.
+        var productCategories = await _categoryService.GetProductCategoriesByProductIdAsync(productId, showHidden: true);
         var categoryIds = productCategories.Select(pc => pc.CategoryId).ToList();
 
         var rule = await _ruleService.ResolveRuleAsync(salesperson.Id, productId, categoryIds, storeId);

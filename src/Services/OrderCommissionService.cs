@@ -398,7 +398,8 @@ public class OrderCommissionService : IOrderCommissionService
     /// <summary>Create or reuse the pending commission for an order and accrue it.</summary>
     /// <remarks>
     /// If the current row already belongs to the same salesperson and is no longer Pending, the method is
-    /// a no-op, so it is safe to call repeatedly for the same order.
+    /// a no-op, so it is safe to call repeatedly for the same order. A PaidOut or PartiallyReversed row is
+    /// left as it is for any salesperson.
     /// </remarks>
     /// <param name="order">The order being accrued.</param>
     /// <param name="salesperson">The salesperson to accrue against.</param>
@@ -415,11 +416,11 @@ public class OrderCommissionService : IOrderCommissionService
         {
             var current = await GetCurrentForOrderAsync(order.Id);
 
-            // Already accrued for this salesperson. Later triggers just re-enter here; the
-            // recompute/refund flow handles amount changes.
+            // Already accrued for this salesperson, or settled by a payout or a partial reversal.
+            // Later triggers just re-enter here; the recompute/refund flow handles amount changes.
             if (current is not null
-                && current.SalespersonId == salesperson.Id
-                && current.Status != CommissionStatus.Pending)
+                && (current.SalespersonId == salesperson.Id && current.Status != CommissionStatus.Pending
+                    || current.Status is CommissionStatus.PaidOut or CommissionStatus.PartiallyReversed))
             {
                 return;
             }

@@ -92,6 +92,35 @@ public class OrderEventTests
     }
 
     [Fact]
+    public async Task Accrual_RaisedAgainForAnotherSalesperson_LeavesPaidOutAndPartlyReversedRowsAsTheyAre()
+    {
+        using var host = new TestHost();
+        var john = await host.AddSalespersonAsync(John, 10m);
+        var paidOut = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 4 });
+        await using (var scope = host.Scope())
+        {
+            var payouts = host.Get<ICommissionPayoutService>(scope);
+            var payout = await payouts.CreateDraftAsync(john, 0, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), host.CustomerId("admin@example.com"));
+            Assert.True(await payouts.MarkPaidAsync(payout, "wire 1"));
+        }
+        var refunded = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
+        await host.OrderActionAsync(refunded, "Refund", 10m);
+
+        // John leaves, Maria becomes the store default and the store now accrues on completion.
+        await host.SubmitAsync("/Admin/Salesperson/Delete", new() { ["id"] = john.ToString() });
+        await host.AddSalespersonAsync(Maria, 20m, isDefaultForStore: true);
+        await host.ConfigureAsync(s => (s.AccrualTrigger, s.AutoAttributeStoreDefault) = (AccrualTrigger.OnCompleted, true));
+        await host.OrderActionAsync(paidOut, "Complete");
+        await host.OrderActionAsync(refunded, "Complete");
+
+        var paidOutRow = Assert.Single(await host.RowsAsync(paidOut));
+        Assert.Equal((john, CommissionStatus.PaidOut, 10m), (paidOutRow.SalespersonId, paidOutRow.Status, OrderFlow.Round(paidOutRow.Amount)));
+        var refundedRow = Assert.Single(await host.RowsAsync(refunded));
+        Assert.Equal((john, CommissionStatus.PartiallyReversed, 5m, 1m),
+            (refundedRow.SalespersonId, refundedRow.Status, OrderFlow.Round(refundedRow.Amount), OrderFlow.Round(refundedRow.ReversedAmount)));
+    }
+
+    [Fact]
     public async Task StatusChanged_ToComplete_WithTheDefaultTrigger_ChangesNothing()
     {
         using var host = new TestHost();

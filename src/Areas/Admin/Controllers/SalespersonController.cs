@@ -180,7 +180,13 @@ public class SalespersonController : BasePluginController
         if (salesperson is null)
             return RedirectToAction(nameof(List));
 
-        // Edit never copies CustomerId, so the linked customer cannot change after creation.
+        // Edit never copies CustomerId, so the linked customer cannot change after creation. A store
+        // change must not meet another profile of the same customer, as Create ensures.
+        var sameCustomer = await _salespersonService.GetSalespersonByCustomerIdAsync(salesperson.CustomerId, model.StoreId);
+        if (sameCustomer is not null && sameCustomer.Id != salesperson.Id)
+            ModelState.AddModelError(nameof(model.StoreId),
+                await _localizationService.GetResourceAsync("Plugins.Misc.SalesCommissions.Salespeople.Fields.Customer.Duplicate"));
+
         if (!ModelState.IsValid)
         {
             var view = SalesCommissionsDefaults.AdminView(nameof(Salesperson), nameof(Edit));
