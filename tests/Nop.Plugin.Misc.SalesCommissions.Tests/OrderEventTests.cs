@@ -97,12 +97,7 @@ public class OrderEventTests
         using var host = new TestHost();
         var john = await host.AddSalespersonAsync(John, 10m);
         var paidOut = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 4 });
-        await using (var scope = host.Scope())
-        {
-            var payouts = host.Get<ICommissionPayoutService>(scope);
-            var payout = await payouts.CreateDraftAsync(john, 0, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), host.CustomerId("admin@example.com"));
-            Assert.True(await payouts.MarkPaidAsync(payout, "wire 1"));
-        }
+        await OrderFlow.PayOutAsync(host, john);
         var refunded = await host.PaidOrderAsync(John, new() { ["MOUSE-01"] = 2 });
         await host.OrderActionAsync(refunded, "Refund", 10m);
 
@@ -258,12 +253,7 @@ public class OrderEventTests
         var john = await host.AddSalespersonAsync(John, 10m);
         var orderId = await OrderFlow.PlaceStandardOrderAsync(host, pos: host.CustomerId(John));
         await host.OrderActionAsync(orderId, "MarkPaid");
-        await using (var scope = host.Scope())
-        {
-            var payouts = host.Get<ICommissionPayoutService>(scope);
-            var payout = await payouts.CreateDraftAsync(john, 0, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), host.CustomerId("admin@example.com"));
-            Assert.True(await payouts.MarkPaidAsync(payout, "wire 1"));
-        }
+        await OrderFlow.PayOutAsync(host, john);
 
         await host.OrderActionAsync(orderId, "Refund", 85.5m);
 
@@ -568,6 +558,17 @@ internal static class OrderFlow
             command.CommandText = statement;
             await command.ExecuteNonQueryAsync();
         }
+    }
+
+    /// <summary>
+    /// Settles the salesperson's commissions of the last day in a payout and marks it paid.
+    /// </summary>
+    public static async Task PayOutAsync(TestHost host, int salespersonId)
+    {
+        await using var scope = host.Scope();
+        var payouts = host.Get<ICommissionPayoutService>(scope);
+        var payout = await payouts.CreateDraftAsync(salespersonId, 0, DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), host.CustomerId("admin@example.com"));
+        Assert.True(await payouts.MarkPaidAsync(payout, "wire 1"));
     }
 
     public static async Task<CommissionTotals> TotalsAsync(TestHost host, int salespersonId)
