@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Factories;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Models.Orders;
 using Nop.Web.Framework.Components;
@@ -33,7 +34,7 @@ public class OrderCommissionPanelViewComponent : NopViewComponent
 
         // The permission check comes after the model check, which skips the lookup for pages
         // without an order.
-        if (!await _permissionService.AuthorizeAsync("Misc.SalesCommissions.Manage"))
+        if (!await _permissionService.AuthorizeAsync(SalesCommissionsPermissionConfigManager.MANAGE))
             return Content(string.Empty);
 
         var model = await _modelFactory.PrepareOrderPanelModelAsync(orderModel.Id);

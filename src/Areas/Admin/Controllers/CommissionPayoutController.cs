@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Factories;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Models.Payouts;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
@@ -90,7 +91,7 @@ public class CommissionPayoutController : BasePluginController
     /// GET /Admin/CommissionPayout/List
     /// </summary>
     /// <returns>A task that returns the view result.</returns>
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> List()
     {
         var model = await _modelFactory.PreparePayoutSearchModelAsync(new CommissionPayoutSearchModel());
@@ -104,7 +105,7 @@ public class CommissionPayoutController : BasePluginController
     /// <param name="searchModel">The search model with grid parameters.</param>
     /// <returns>A task that returns the JSON result.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> List(CommissionPayoutSearchModel searchModel)
     {
         var model = await _modelFactory.PreparePayoutListModelAsync(searchModel);
@@ -116,7 +117,7 @@ public class CommissionPayoutController : BasePluginController
     /// GET /Admin/CommissionPayout/Create
     /// </summary>
     /// <returns>A task that returns the view result.</returns>
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> Create()
     {
         var model = await _modelFactory.PreparePayoutCreateModelAsync(new PayoutCreateModel(), false);
@@ -131,7 +132,7 @@ public class CommissionPayoutController : BasePluginController
     /// <returns>A task that returns the view result.</returns>
     [HttpPost]
     [FormValueRequired("preview")]
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> Create(PayoutCreateModel model)
     {
         // A salesperson id of zero or less, or either period bound left empty, cannot be
@@ -157,7 +158,7 @@ public class CommissionPayoutController : BasePluginController
     [HttpPost]
     [ActionName("Create")]
     [FormValueRequired("confirm-create")]
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> CreateConfirmed(PayoutCreateModel model)
     {
         // Confirming with incomplete inputs sends the user back to an empty create page instead of
@@ -199,7 +200,7 @@ public class CommissionPayoutController : BasePluginController
     /// </summary>
     /// <param name="id">The payout identifier.</param>
     /// <returns>A task that returns the view result.</returns>
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> Edit(int id)
     {
         var payout = await _payoutService.GetPayoutByIdAsync(id);
@@ -222,7 +223,7 @@ public class CommissionPayoutController : BasePluginController
     /// <param name="reference">Optional payment reference.</param>
     /// <returns>A task that returns the redirect result.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> MarkPaid(int id, string reference)
     {
         var payout = await _payoutService.GetPayoutByIdAsync(id);
@@ -257,7 +258,7 @@ public class CommissionPayoutController : BasePluginController
     /// <param name="id">The payout identifier.</param>
     /// <returns>A task that returns the redirect result.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> Void(int id)
     {
         var payout = await _payoutService.GetPayoutByIdAsync(id);
@@ -288,7 +289,7 @@ public class CommissionPayoutController : BasePluginController
     /// </summary>
     /// <param name="id">The payout identifier.</param>
     /// <returns>A task that returns the file result.</returns>
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> ExportPdf(int id)
     {
         var payout = await _payoutService.GetPayoutByIdAsync(id);
@@ -310,7 +311,7 @@ public class CommissionPayoutController : BasePluginController
     /// </summary>
     /// <param name="id">The payout identifier.</param>
     /// <returns>A task that returns the file result.</returns>
-    [CheckPermission("Misc.SalesCommissions.ManagePayouts")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_PAYOUTS)]
     public virtual async Task<IActionResult> ExportCsv(int id)
     {
         var payout = await _payoutService.GetPayoutByIdAsync(id);

@@ -3,6 +3,7 @@ using Nop.Core;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Factories;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Models.Report;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Licensing;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Helpers;
@@ -81,7 +82,7 @@ public class CommissionReportController : BasePluginController
     /// GET /Admin/CommissionReport
     /// </summary>
     /// <returns>A task that returns the view result.</returns>
-    [CheckPermission("Misc.SalesCommissions.ViewReports")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.VIEW_REPORTS)]
     public virtual async Task<IActionResult> Index()
     {
         var model = await _modelFactory.PrepareReportSearchModelAsync(new CommissionReportSearchModel());
@@ -99,7 +100,7 @@ public class CommissionReportController : BasePluginController
     /// <param name="searchModel">The search model with filter and paging parameters.</param>
     /// <returns>A task that returns the JSON result.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ViewReports")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.VIEW_REPORTS)]
     public virtual async Task<IActionResult> List(CommissionReportSearchModel searchModel)
     {
         var model = await _modelFactory.PrepareReportListModelAsync(searchModel);
@@ -113,7 +114,7 @@ public class CommissionReportController : BasePluginController
     /// <param name="searchModel">The filter parameters.</param>
     /// <returns>A task that returns the JSON result.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ViewReports")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.VIEW_REPORTS)]
     public virtual async Task<IActionResult> Totals(CommissionReportSearchModel searchModel)
     {
         var model = await _modelFactory.PrepareTotalsModelAsync(searchModel);
@@ -127,7 +128,7 @@ public class CommissionReportController : BasePluginController
     /// <param name="searchModel">The filter parameters.</param>
     /// <returns>A task that returns a file result with the CSV bytes.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ViewReports")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.VIEW_REPORTS)]
     public virtual async Task<IActionResult> ExportCsv(CommissionReportSearchModel searchModel)
     {
         var (fromUtc, toUtc) = await ResolveDateRangeAsync(searchModel.SearchStartDate, searchModel.SearchEndDate);
@@ -154,7 +155,7 @@ public class CommissionReportController : BasePluginController
     /// <param name="searchModel">The filter parameters.</param>
     /// <returns>A task that returns a file result with the PDF bytes.</returns>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ViewReports")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.VIEW_REPORTS)]
     public virtual async Task<IActionResult> ExportPdf(CommissionReportSearchModel searchModel)
     {
         var (fromUtc, toUtc) = await ResolveDateRangeAsync(searchModel.SearchStartDate, searchModel.SearchEndDate);

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Factories;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Models.Rules;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Localization;
@@ -75,7 +76,7 @@ public class CommissionRuleController : BasePluginController
         return product.Id;
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> List()
     {
         var searchModel = await _modelFactory.PrepareRuleSearchModelAsync(new CommissionRuleSearchModel());
@@ -84,7 +85,7 @@ public class CommissionRuleController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> List(CommissionRuleSearchModel searchModel)
     {
         var model = await _modelFactory.PrepareRuleListModelAsync(searchModel);
@@ -98,7 +99,7 @@ public class CommissionRuleController : BasePluginController
     /// typed term. Terms shorter than two characters return an empty array.
     /// </summary>
     [HttpGet]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> ProductSearch(string term)
     {
         term = term?.Trim();
@@ -129,7 +130,7 @@ public class CommissionRuleController : BasePluginController
         return Json(results);
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create()
     {
         // New rules start active and in scope 10, which ResolveEntityIdAsync handles as a product
@@ -141,7 +142,7 @@ public class CommissionRuleController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create(CommissionRuleModel model)
     {
         // Resolve the entity before the validity check, because resolving may add its own model
@@ -174,7 +175,7 @@ public class CommissionRuleController : BasePluginController
         return RedirectToAction(nameof(Edit), new { id = rule.Id });
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Edit(int id)
     {
         var rule = await _ruleService.GetRuleByIdAsync(id);
@@ -187,7 +188,7 @@ public class CommissionRuleController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Edit(CommissionRuleModel model)
     {
         var rule = await _ruleService.GetRuleByIdAsync(model.Id);
@@ -219,7 +220,7 @@ public class CommissionRuleController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Delete(int id)
     {
         var rule = await _ruleService.GetRuleByIdAsync(id);

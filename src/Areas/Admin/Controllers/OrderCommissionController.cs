@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Orders;
 using Nop.Data;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
@@ -77,7 +78,7 @@ public class OrderCommissionController : BasePluginController
     /// unchanged with an error notice.
     /// </summary>
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.Manage")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE)]
     public virtual async Task<IActionResult> Assign(int orderId, int salespersonId, string customerEmail)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
@@ -129,7 +130,7 @@ public class OrderCommissionController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.Manage")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE)]
     public virtual async Task<IActionResult> Recompute(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);

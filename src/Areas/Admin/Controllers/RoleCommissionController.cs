@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Factories;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Models.RoleCommissions;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
@@ -34,7 +35,7 @@ public class RoleCommissionController : BasePluginController
 
     #region Methods
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> List()
     {
         // Only the total count is needed here, so a page size of 1 keeps the query small. HasAny
@@ -52,7 +53,7 @@ public class RoleCommissionController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> List(RoleCommissionSearchModel searchModel)
     {
         var model = await _modelFactory.PrepareRoleCommissionListModelAsync(searchModel);
@@ -60,7 +61,7 @@ public class RoleCommissionController : BasePluginController
         return Json(model);
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create()
     {
         var model = await _modelFactory.PrepareRoleCommissionModelAsync(new RoleCommissionModel { Active = true });
@@ -69,7 +70,7 @@ public class RoleCommissionController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create(RoleCommissionModel model)
     {
         //a role may carry only one default rate
@@ -104,7 +105,7 @@ public class RoleCommissionController : BasePluginController
         return RedirectToAction(nameof(Edit), new { id = roleCommission.Id });
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Edit(int id)
     {
         var roleCommission = await _roleCommissionService.GetRoleCommissionByIdAsync(id);
@@ -117,7 +118,7 @@ public class RoleCommissionController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Edit(RoleCommissionModel model)
     {
         var roleCommission = await _roleCommissionService.GetRoleCommissionByIdAsync(model.Id);
@@ -151,7 +152,7 @@ public class RoleCommissionController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Delete(int id)
     {
         var roleCommission = await _roleCommissionService.GetRoleCommissionByIdAsync(id);

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Models.Configuration;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Licensing;
 using Nop.Services;
 using Nop.Services.Configuration;
@@ -106,7 +107,7 @@ public class SalesCommissionsConfigurationController : BasePluginController
             status.CurrentHost);
     }
 
-    [CheckPermission("Misc.SalesCommissions.Configuration")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.CONFIGURATION)]
     public virtual async Task<IActionResult> Configure()
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
@@ -156,7 +157,7 @@ public class SalesCommissionsConfigurationController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.Configuration")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.CONFIGURATION)]
     public virtual async Task<IActionResult> Configure(ConfigurationModel model)
     {
         // On invalid input the form is rebuilt from stored settings, so the values the user just
@@ -211,7 +212,7 @@ public class SalesCommissionsConfigurationController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.Configuration")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.CONFIGURATION)]
     public virtual async Task<IActionResult> SaveLicense(LicenseInputModel model)
     {
         // License key lives on the global settings row and applies to every

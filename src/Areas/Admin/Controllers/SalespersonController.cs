@@ -3,6 +3,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Factories;
 using Nop.Plugin.Misc.SalesCommissions.Areas.Admin.Models.Salespeople;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Plugin.Misc.SalesCommissions.Infrastructure;
 using Nop.Plugin.Misc.SalesCommissions.Licensing;
 using Nop.Plugin.Misc.SalesCommissions.Services;
 using Nop.Services.Customers;
@@ -65,7 +66,7 @@ public class SalespersonController : BasePluginController
         return true;
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> List()
     {
         var model = await _modelFactory.PrepareSalespersonSearchModelAsync(new SalespersonSearchModel());
@@ -73,14 +74,14 @@ public class SalespersonController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> List(SalespersonSearchModel searchModel)
     {
         var model = await _modelFactory.PrepareSalespersonListModelAsync(searchModel);
         return Json(model);
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create()
     {
         var model = await _modelFactory.PrepareSalespersonModelAsync(new SalespersonModel { Active = true }, null);
@@ -88,7 +89,7 @@ public class SalespersonController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create(SalespersonModel model)
     {
         // A CustomerId of zero or less skips the lookup. A soft-deleted customer is handled the
@@ -147,7 +148,7 @@ public class SalespersonController : BasePluginController
     /// Customer autocomplete for the Customer field.
     /// </summary>
     [HttpGet]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> SearchCustomers(string term)
     {
         var customers = await _modelFactory.SearchRegisteredCustomersAsync(term);
@@ -160,7 +161,7 @@ public class SalespersonController : BasePluginController
         }));
     }
 
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Edit(int id)
     {
         var salesperson = await _salespersonService.GetSalespersonByIdAsync(id);
@@ -173,7 +174,7 @@ public class SalespersonController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Edit(SalespersonModel model)
     {
         var salesperson = await _salespersonService.GetSalespersonByIdAsync(model.Id);
@@ -219,7 +220,7 @@ public class SalespersonController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesCommissions.ManageSalespeople")]
+    [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Delete(int id)
     {
         var salesperson = await _salespersonService.GetSalespersonByIdAsync(id);
