@@ -45,9 +45,9 @@ public class CommissionRuleController : BasePluginController
     /// </summary>
     private async Task<int> ResolveEntityIdAsync(CommissionRuleModel model)
     {
-        // Only scope 20 takes the picked category. Every other scope value, including the default
-        // 10 set in Create, is resolved as a product reference below.
-        if (model.ScopeId == 20)
+        // Only the category scope takes the picked category. Every other scope value, including the
+        // product scope set in Create, is resolved as a product reference below.
+        if (model.ScopeId == (int)CommissionRuleScope.Category)
             return model.CategoryId;
 
         // A blank or whitespace-only reference returns 0 without adding a model error. Callers
@@ -133,10 +133,9 @@ public class CommissionRuleController : BasePluginController
     [CheckPermission(SalesCommissionsPermissionConfigManager.MANAGE_SALESPEOPLE)]
     public virtual async Task<IActionResult> Create()
     {
-        // New rules start active and in scope 10, which ResolveEntityIdAsync handles as a product
-        // rule.
+        // New rules start active and in the product scope.
         var model = await _modelFactory.PrepareRuleModelAsync(
-            new CommissionRuleModel { Active = true, ScopeId = 10 });
+            new CommissionRuleModel { Active = true, ScopeId = (int)CommissionRuleScope.Product });
 
         return View(SalesCommissionsDefaults.AdminView(nameof(CommissionRule), nameof(Create)), model);
     }
