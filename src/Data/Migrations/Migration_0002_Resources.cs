@@ -41,8 +41,7 @@ namespace Nop.Plugin.Misc.SalesCommissions.Data.Migrations
                 foreach (var entry in SalesCommissionsLocaleResources.Resources)
                 {
                     var resourceName = entry.Key;
-                    // Item2 holds the Spanish text and Item1 the English.
-                    var resourceValue = isSpanish ? entry.Value.Item2 : entry.Value.Item1;
+                    var resourceValue = isSpanish ? entry.Value.SpanishValue : entry.Value.EnglishValue;
 
                     // Case-insensitive match so a key stored with different casing is replaced
                     // rather than duplicated.

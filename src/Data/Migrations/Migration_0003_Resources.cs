@@ -53,7 +53,7 @@ namespace Nop.Plugin.Misc.SalesCommissions.Data.Migrations
                 foreach (var entry in SalesCommissionsLocaleResources.Resources)
                 {
                     var resourceName = entry.Key;
-                    var resourceValue = isSpanish ? entry.Value.Item2 : entry.Value.Item1;
+                    var resourceValue = isSpanish ? entry.Value.SpanishValue : entry.Value.EnglishValue;
 
                     // Case-insensitive lookup per language, matching how the earlier migration
                     // stored keys.
