@@ -215,9 +215,8 @@ public class CommissionExportService : ICommissionExportService
     {
         // Passing int.MaxValue as the page size makes the search return every matching row on one
         // page, so the statement is never cut off at a page boundary.
-        const int all = int.MaxValue;
         var commissions = await _orderCommissionService.SearchAsync(salespersonId, storeId, status,
-            createdFromUtc, createdToUtc, null, 0, all);
+            createdFromUtc, createdToUtc, null, 0, int.MaxValue);
         var totals = await _orderCommissionService.GetTotalsAsync(salespersonId, storeId, status,
             createdFromUtc, createdToUtc);
         var languageId = await ResolveOperatorLanguageIdAsync(storeId);

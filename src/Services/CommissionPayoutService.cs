@@ -67,8 +67,7 @@ public class CommissionPayoutService : ICommissionPayoutService
         if (payoutId <= 0)
             return null;
 
-        var result = await _payoutRepository.GetByIdAsync(payoutId);
-        return result;
+        return await _payoutRepository.GetByIdAsync(payoutId);
     }
 
     /// <summary>
@@ -86,7 +85,7 @@ public class CommissionPayoutService : ICommissionPayoutService
         // A null status maps to 0, which the filter below treats as "no status filter".
         var statusId = status.HasValue ? (int)status.Value : 0;
 
-        var result = await _payoutRepository.GetAllPagedAsync(query =>
+        return await _payoutRepository.GetAllPagedAsync(query =>
         {
             if (salespersonId > 0)
                 query = query.Where(p => p.SalespersonId == salespersonId);
@@ -102,8 +101,6 @@ public class CommissionPayoutService : ICommissionPayoutService
             // Newest payouts come first so paging walks back in time.
             return query.OrderByDescending(p => p.CreatedOnUtc);
         }, pageIndex, pageSize);
-
-        return result;
     }
 
     /// <summary>
@@ -279,7 +276,7 @@ public class CommissionPayoutService : ICommissionPayoutService
         var accruedId = (int)CommissionStatus.Accrued;
         var partialId = (int)CommissionStatus.PartiallyReversed;
 
-        var result = await _orderCommissionRepository.GetAllAsync(query =>
+        return await _orderCommissionRepository.GetAllAsync(query =>
         {
             // The period bounds are inclusive on both ends, and rows with no accrual date are
             // never settleable.
@@ -295,8 +292,6 @@ public class CommissionPayoutService : ICommissionPayoutService
             return query
                 .OrderBy(entry => entry.AccruedOnUtc);
         });
-
-        return result;
     }
 
     /// <summary>
@@ -306,7 +301,7 @@ public class CommissionPayoutService : ICommissionPayoutService
     {
         var paidOutId = (int)CommissionStatus.PaidOut;
 
-        var result = await _orderCommissionRepository.GetAllAsync(query =>
+        return await _orderCommissionRepository.GetAllAsync(query =>
         {
             // Only paid-out rows carry debt; unpaid rows absorb reversals through their own lower
             // net amount.
@@ -319,8 +314,6 @@ public class CommissionPayoutService : ICommissionPayoutService
 
             return query.OrderBy(entry => entry.Id);
         });
-
-        return result;
     }
 
     #endregion

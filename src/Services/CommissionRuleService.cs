@@ -37,8 +37,7 @@ public class CommissionRuleService : ICommissionRuleService
         if (ruleId <= 0)
             return null;
 
-        var result = await _ruleRepository.GetByIdAsync(ruleId);
-        return result;
+        return await _ruleRepository.GetByIdAsync(ruleId);
     }
 
     /// <summary>
@@ -56,7 +55,7 @@ public class CommissionRuleService : ICommissionRuleService
     {
         var scopeId = scope.HasValue ? (int)scope.Value : 0;
 
-        var result = await _ruleRepository.GetAllPagedAsync(query =>
+        return await _ruleRepository.GetAllPagedAsync(query =>
         {
             if (salespersonId > 0)
                 query = query.Where(r => r.SalespersonId == salespersonId || r.SalespersonId == 0);
@@ -72,8 +71,6 @@ public class CommissionRuleService : ICommissionRuleService
             // first, with Id as the tie-break.
             return query.OrderByDescending(r => r.Priority).ThenBy(r => r.Id);
         }, pageIndex, pageSize);
-
-        return result;
     }
 
     /// <summary>
@@ -108,13 +105,11 @@ public class CommissionRuleService : ICommissionRuleService
         // Ordering happens in memory after the query. A lower ScopeId wins at equal priority, and
         // since a global rule has salesperson 0, sorting that column descending puts a specific
         // rule ahead of it.
-        var result = rules.OrderByDescending(r => r.Priority)
+        return rules.OrderByDescending(r => r.Priority)
             .ThenBy(r => r.ScopeId)
             .ThenByDescending(r => r.SalespersonId)
             .ThenByDescending(r => r.Percent)
             .FirstOrDefault();
-
-        return result;
     }
 
     /// <summary>

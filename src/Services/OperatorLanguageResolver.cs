@@ -34,8 +34,7 @@ internal static class OperatorLanguageResolver
                 return defaultLanguage;
         }
 
-        // With one language or several, the first entry is returned; the result is null only when
-        // the list is empty.
-        return languages.Count == 1 ? languages[0] : languages.FirstOrDefault();
+        // Otherwise the first entry is returned; the result is null only when the list is empty.
+        return languages.FirstOrDefault();
     }
 }

@@ -115,13 +115,13 @@ public class RoleCommissionService : IRoleCommissionService
         // This matches the exact StoreId only, so a store 0 row does not count as a duplicate for
         // store 3. Pass the edited row's Id as excludeId so that row does not conflict with
         // itself. With the default of 0, every row is checked.
-        var query = await _roleCommissionRepository.GetAllAsync(query => 
+        var matches = await _roleCommissionRepository.GetAllAsync(query => 
             query.Where(rc => 
                 rc.CustomerRoleId == customerRoleId && 
                 rc.StoreId == storeId && 
                 rc.Id != excludeId));
 
-        return query.Count > 0;
+        return matches.Count > 0;
     }
 
     /// <summary>
