@@ -72,7 +72,7 @@ public class CommissionExportService : ICommissionExportService
     /// languageId. The empty string is what comes back when the key is missing, so a missing
     /// resource gives a blank label instead of the raw key.
     /// </summary>
-    private async Task<string> L(string keySuffix, int languageId)
+    private async Task<string> GetPluginResourceAsync(string keySuffix, int languageId)
     {
         return await _localizationService.GetResourceAsync(
             "Plugins.Misc.SalesCommissions." + keySuffix, languageId, true, string.Empty, false);
@@ -88,18 +88,18 @@ public class CommissionExportService : ICommissionExportService
         Currency currency = await ResolveCurrencyAsync();
         CommissionStatementSource source = new()
         {
-            EmptyText = await L("Export.NoRows", languageId)
+            EmptyText = await GetPluginResourceAsync("Export.NoRows", languageId)
         };
 
-        source.ColumnHeaders.Add(await L("Export.Column.Order", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Date", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Salesperson", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Base", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Percent", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Amount", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Reversed", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Net", languageId));
-        source.ColumnHeaders.Add(await L("Export.Column.Status", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Order", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Date", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Salesperson", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Base", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Percent", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Amount", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Reversed", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Net", languageId));
+        source.ColumnHeaders.Add(await GetPluginResourceAsync("Export.Column.Status", languageId));
 
         // One salesperson lookup per distinct id.
         Dictionary<int, string> nameCache = new();
@@ -132,17 +132,17 @@ public class CommissionExportService : ICommissionExportService
         // Payout statements pass null here and add their own single total afterwards.
         if (totals != null)
         {
-            source.Totals.Add((await L("Export.Totals.Accrued", languageId), await FormatMoneyAsync(totals.Accrued, currency, languageId)));
-            source.Totals.Add((await L("Export.Totals.Reversed", languageId), await FormatMoneyAsync(totals.Reversed, currency, languageId)));
-            source.Totals.Add((await L("Export.Totals.Net", languageId), await FormatMoneyAsync(totals.Net, currency, languageId)));
-            source.Totals.Add((await L("Export.Totals.PaidOut", languageId), await FormatMoneyAsync(totals.PaidOut, currency, languageId)));
-            source.Totals.Add((await L("Export.Totals.Payable", languageId), await FormatMoneyAsync(totals.Payable, currency, languageId)));
+            source.Totals.Add((await GetPluginResourceAsync("Export.Totals.Accrued", languageId), await FormatMoneyAsync(totals.Accrued, currency, languageId)));
+            source.Totals.Add((await GetPluginResourceAsync("Export.Totals.Reversed", languageId), await FormatMoneyAsync(totals.Reversed, currency, languageId)));
+            source.Totals.Add((await GetPluginResourceAsync("Export.Totals.Net", languageId), await FormatMoneyAsync(totals.Net, currency, languageId)));
+            source.Totals.Add((await GetPluginResourceAsync("Export.Totals.PaidOut", languageId), await FormatMoneyAsync(totals.PaidOut, currency, languageId)));
+            source.Totals.Add((await GetPluginResourceAsync("Export.Totals.Payable", languageId), await FormatMoneyAsync(totals.Payable, currency, languageId)));
         }
 
         // The trial watermark is decided per store and is set on both kinds of statement, since
         // both are built through this method.
         if (await _licenseService.IsTrialWatermarkRequiredAsync(storeId))
-            source.WatermarkText = await L("License.DemoWatermark", languageId);
+            source.WatermarkText = await GetPluginResourceAsync("License.DemoWatermark", languageId);
 
         return source;
     }
@@ -222,14 +222,14 @@ public class CommissionExportService : ICommissionExportService
         var languageId = await ResolveOperatorLanguageIdAsync(storeId);
 
         CommissionStatementSource source = await BuildSourceAsync(commissions, totals, languageId, storeId);
-        source.Title = await L("Export.Report.Title", languageId);
+        source.Title = await GetPluginResourceAsync("Export.Report.Title", languageId);
 
         if (salespersonId > 0)
         {
             var salesperson = await _salespersonService.GetSalespersonByIdAsync(salespersonId);
             if (salesperson != null)
             {
-                source.HeaderLines.Add($"{await L("Export.Salesperson", languageId)}: {await ResolveSalespersonNameAsync(salesperson)}");
+                source.HeaderLines.Add($"{await GetPluginResourceAsync("Export.Salesperson", languageId)}: {await ResolveSalespersonNameAsync(salesperson)}");
             }
         }
 
@@ -239,10 +239,10 @@ public class CommissionExportService : ICommissionExportService
         {
             var from = createdFromUtc.HasValue ? await FormatDateAsync(createdFromUtc.Value) : "...";
             var to = createdToUtc.HasValue ? await FormatDateAsync(createdToUtc.Value) : "...";
-            source.HeaderLines.Add($"{await L("Export.Period", languageId)}: {from} - {to}");
+            source.HeaderLines.Add($"{await GetPluginResourceAsync("Export.Period", languageId)}: {from} - {to}");
         }
 
-        source.HeaderLines.Add($"{await L("Export.GeneratedOn", languageId)}: {await FormatDateAsync(DateTime.UtcNow)}");
+        source.HeaderLines.Add($"{await GetPluginResourceAsync("Export.GeneratedOn", languageId)}: {await FormatDateAsync(DateTime.UtcNow)}");
 
         return source;
     }
@@ -258,23 +258,23 @@ public class CommissionExportService : ICommissionExportService
 
         CommissionStatementSource source = await BuildSourceAsync(commissions, null, languageId, payout.StoreId);
         // The localized title is a format string, and the payout id fills its {0} placeholder.
-        source.Title = string.Format(await L("Export.Payout.Title", languageId), payout.Id);
+        source.Title = string.Format(await GetPluginResourceAsync("Export.Payout.Title", languageId), payout.Id);
 
         var salesperson = await _salespersonService.GetSalespersonByIdAsync(payout.SalespersonId);
         if (salesperson != null)
         {
-            source.HeaderLines.Add($"{await L("Export.Salesperson", languageId)}: {await ResolveSalespersonNameAsync(salesperson)}");
+            source.HeaderLines.Add($"{await GetPluginResourceAsync("Export.Salesperson", languageId)}: {await ResolveSalespersonNameAsync(salesperson)}");
         }
 
-        source.HeaderLines.Add($"{await L("Export.Period", languageId)}: " +
+        source.HeaderLines.Add($"{await GetPluginResourceAsync("Export.Period", languageId)}: " +
             $"{await FormatDateAsync(payout.PeriodStartUtc)} - {await FormatDateAsync(payout.PeriodEndUtc)}");
 
         if (!string.IsNullOrEmpty(payout.Reference))
         {
-            source.HeaderLines.Add($"{await L("Export.Reference", languageId)}: {payout.Reference}");
+            source.HeaderLines.Add($"{await GetPluginResourceAsync("Export.Reference", languageId)}: {payout.Reference}");
         }
 
-        source.Totals.Add((await L("Export.Total", languageId),
+        source.Totals.Add((await GetPluginResourceAsync("Export.Total", languageId),
             await FormatMoneyAsync(payout.TotalAmount, currency, languageId)));
 
         return source;

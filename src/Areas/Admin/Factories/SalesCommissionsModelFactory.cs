@@ -99,7 +99,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
     /// Gets a localized string of the plugin.
     /// </summary>
     /// <param name="keySuffix">Resource key suffix (appended to "Plugins.Misc.SalesCommissions.")</param>
-    private async Task<string> L(string keySuffix)
+    private async Task<string> GetPluginResourceAsync(string keySuffix)
     {
         return await _localizationService.GetResourceAsync("Plugins.Misc.SalesCommissions." + keySuffix);
     }
@@ -168,7 +168,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
 
         // The "All" item uses value 0, which the search filters read as no salesperson filter.
         if (withAllItem)
-            items.Add(new SelectListItem { Text = await L(allTextKey), Value = "0" });
+            items.Add(new SelectListItem { Text = await GetPluginResourceAsync(allTextKey), Value = "0" });
 
         foreach (var salesperson in salespeople)
             items.Add(new SelectListItem { Text = await ResolveSalespersonNameAsync(salesperson), Value = salesperson.Id.ToString() });
@@ -181,7 +181,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
     /// </summary>
     private async Task<string> CommissionStatusPlainTextAsync(CommissionStatus status)
     {
-        return await L($"Status.Plain.{status}");
+        return await GetPluginResourceAsync($"Status.Plain.{status}");
     }
 
     /// <summary>
@@ -189,7 +189,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
     /// </summary>
     private async Task<string> CommissionStatusTooltipAsync(CommissionStatus status)
     {
-        return await L($"Status.Tooltip.{status}");
+        return await GetPluginResourceAsync($"Status.Tooltip.{status}");
     }
 
     /// <summary>
@@ -277,7 +277,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
         if (salesperson.DefaultCommissionPercent.HasValue)
         {
             effectiveRateText = string.Format(
-                await L("Salespeople.Rate.Own"),
+                await GetPluginResourceAsync("Salespeople.Rate.Own"),
                 salesperson.DefaultCommissionPercent.Value.ToString("0.##"));
         }
         else
@@ -289,13 +289,13 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
             {
                 var role = await _customerService.GetCustomerRoleByIdAsync(roleCommission.CustomerRoleId);
                 effectiveRateText = string.Format(
-                    await L("Salespeople.Rate.Role"),
+                    await GetPluginResourceAsync("Salespeople.Rate.Role"),
                     roleCommission.Percent.ToString("0.##"),
                     role?.Name ?? $"#{roleCommission.CustomerRoleId}");
             }
             else
             {
-                effectiveRateText = await L("Salespeople.Rate.None");
+                effectiveRateText = await GetPluginResourceAsync("Salespeople.Rate.None");
             }
         }
 
@@ -308,7 +308,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
             DisplayName = await ResolveSalespersonNameAsync(salesperson),
             StoreId = salesperson.StoreId,
             StoreName = salesperson.StoreId == 0
-                ? await L("Common.AllStores")
+                ? await GetPluginResourceAsync("Common.AllStores")
                 : (await _storeService.GetStoreByIdAsync(salesperson.StoreId))?.Name ?? $"#{salesperson.StoreId}",
             DefaultCommissionPercent = salesperson.DefaultCommissionPercent,
             EffectiveRateText = effectiveRateText,
@@ -351,7 +351,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
         }
 
         // Store id 0 is offered first as the "all stores" choice.
-        model.AvailableStores = new List<SelectListItem> { new() { Text = await L("Common.AllStores"), Value = "0" } };
+        model.AvailableStores = new List<SelectListItem> { new() { Text = await GetPluginResourceAsync("Common.AllStores"), Value = "0" } };
         foreach (var store in await _storeService.GetAllStoresAsync())
             model.AvailableStores.Add(new SelectListItem { Text = store.Name, Value = store.Id.ToString() });
 
@@ -430,7 +430,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
     private async Task<IList<SelectListItem>> PrepareAffiliateSelectListAsync(int selectedAffiliateId)
     {
         // Value 0 is the "no affiliate" choice.
-        var items = new List<SelectListItem> { new() { Text = await L("Salespeople.Fields.Affiliate.None"), Value = "0" } };
+        var items = new List<SelectListItem> { new() { Text = await GetPluginResourceAsync("Salespeople.Fields.Affiliate.None"), Value = "0" } };
 
         var affiliates = await _affiliateService.GetAllAffiliatesAsync(pageSize: int.MaxValue);
         foreach (var affiliate in affiliates)
@@ -442,7 +442,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
             var affiliate = await _affiliateService.GetAffiliateByIdAsync(selectedAffiliateId);
             var orphanName = affiliate is null
                 ? $"#{selectedAffiliateId}"
-                : await BuildAffiliateLabelAsync(affiliate) + " " + await L("Salespeople.Fields.Affiliate.Inactive");
+                : await BuildAffiliateLabelAsync(affiliate) + " " + await GetPluginResourceAsync("Salespeople.Fields.Affiliate.Inactive");
 
             items.Add(new SelectListItem { Text = orphanName, Value = selectedAffiliateId.ToString() });
         }
@@ -538,7 +538,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
 
         searchModel.AvailableSalespeople = await PrepareSalespeopleSelectListAsync(true);
         searchModel.AvailableScopes = (await CommissionRuleScope.Product.ToSelectListAsync(false)).ToList();
-        searchModel.AvailableScopes.Insert(0, new SelectListItem { Text = await L("Common.All"), Value = "0" });
+        searchModel.AvailableScopes.Insert(0, new SelectListItem { Text = await GetPluginResourceAsync("Common.All"), Value = "0" });
 
         // Only TotalCount is needed, so a single-row page is fetched.
         var rules = await _ruleService.GetAllRulesAsync(pageIndex: 0, pageSize: 1);
@@ -574,7 +574,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
                 {
                     Id = rule.Id,
                     SalespersonId = rule.SalespersonId,
-                    SalespersonName = rule.SalespersonId == 0 ? await L("Rules.AllSalespeople") : await ResolveSalespersonNameAsync(rule.SalespersonId),
+                    SalespersonName = rule.SalespersonId == 0 ? await GetPluginResourceAsync("Rules.AllSalespeople") : await ResolveSalespersonNameAsync(rule.SalespersonId),
                     ScopeId = rule.ScopeId,
                     ScopeText = await _localizationService.GetLocalizedEnumAsync(rule.Scope),
                     EntityId = rule.EntityId,
@@ -664,7 +664,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
         searchModel.AvailableSalespeople = await PrepareSalespeopleSelectListAsync(true);
 
         searchModel.AvailableStatuses = (await CommissionStatus.Pending.ToSelectListAsync(false)).ToList();
-        searchModel.AvailableStatuses.Insert(0, new SelectListItem { Text = await L("Common.All"), Value = "0" });
+        searchModel.AvailableStatuses.Insert(0, new SelectListItem { Text = await GetPluginResourceAsync("Common.All"), Value = "0" });
 
         searchModel.SetGridPageSize();
 
@@ -818,7 +818,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
         searchModel.AvailableSalespeople = await PrepareSalespeopleSelectListAsync(true);
 
         searchModel.AvailableStatuses = (await PayoutStatus.Draft.ToSelectListAsync(false)).ToList();
-        searchModel.AvailableStatuses.Insert(0, new SelectListItem { Text = await L("Common.All"), Value = "0" });
+        searchModel.AvailableStatuses.Insert(0, new SelectListItem { Text = await GetPluginResourceAsync("Common.All"), Value = "0" });
 
         // Only TotalCount is needed, so a single-row page is fetched.
         var payouts = await _payoutService.GetAllPayoutsAsync(pageIndex: 0, pageSize: 1);
