@@ -58,14 +58,11 @@ public class OrderCommissionService : IOrderCommissionService
         .ToArray();
 
     /// <summary>
-    /// Operator precedence makes this orderId &amp; (int.MaxValue % 64), which is orderId &amp; 63.
-    /// The result is the low six bits, always a valid index 0..63, even for negative ids. For
-    /// example, order 130 maps to stripe 2, and so does order 194. Two orders sharing a stripe
-    /// simply wait on each other. If the array length changes, this index expression has to be
-    /// rechecked, because the mask only comes out as length minus one while the length stays a
-    /// power of two.
+    /// Clearing the sign bit keeps the index in 0..63, even for negative ids. For example, order
+    /// 130 maps to stripe 2, and so does order 194. Two orders sharing a stripe simply wait on each
+    /// other.
     /// </summary>
-    private static SemaphoreSlim LockFor(int orderId) => _orderLocks[orderId & int.MaxValue % _orderLocks.Length];
+    private static SemaphoreSlim LockFor(int orderId) => _orderLocks[(orderId & int.MaxValue) % _orderLocks.Length];
 
     #endregion
 
