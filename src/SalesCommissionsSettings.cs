@@ -48,8 +48,8 @@ public class SalesCommissionsSettings : ISettings
     public bool MapAffiliateToSalesperson { get; set; }
 
     /// <summary>
-    /// Gets or sets the name of the PosCustom value whose value resolves to a salesperson
-    /// by <see cref="Domain.Salesperson.CustomerId"/> (Sales Commissions → Point of sale).
+    /// Gets or sets the key of the order custom value (set by a point-of-sale order) whose value
+    /// resolves to a salesperson by <see cref="Domain.Salesperson.CustomerId"/>.
     /// </summary>
     public string PosCustomValueKey { get; set; } = "SC.SalespersonCustomerId";
 

@@ -99,7 +99,7 @@ public class CommissionPayoutController : BasePluginController
     }
 
     /// <summary>
-    /// Returns a page of payout records as JSON for the Kendo UI grid.
+    /// Returns a page of payout records as JSON for the list page grid.
     /// POST /Admin/CommissionPayout/List
     /// </summary>
     /// <param name="searchModel">The search model with grid parameters.</param>

@@ -94,7 +94,7 @@ public class CommissionReportController : BasePluginController
     }
 
     /// <summary>
-    /// Returns a page of commission statement rows as JSON for the Kendo UI grid.
+    /// Returns a page of commission statement rows as JSON for the list page grid.
     /// POST /Admin/CommissionReport/List
     /// </summary>
     /// <param name="searchModel">The search model with filter and paging parameters.</param>

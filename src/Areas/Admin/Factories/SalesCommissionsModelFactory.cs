@@ -425,7 +425,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
     }
 
     /// <summary>
-    /// Prepares the account select list (all affiliates plus the option to link none).
+    /// Prepares the affiliate select list (all affiliates plus the option to link none).
     /// </summary>
     private async Task<IList<SelectListItem>> PrepareAffiliateSelectListAsync(int selectedAffiliateId)
     {
@@ -451,7 +451,7 @@ public class SalesCommissionsModelFactory : ISalesCommissionsModelFactory
     }
 
     /// <summary>
-    /// Builds an account display label from its linked personal info (name / email).
+    /// Builds an affiliate display label from its address (name / email).
     /// </summary>
     private async Task<string> BuildAffiliateLabelAsync(Affiliate affiliate)
     {
