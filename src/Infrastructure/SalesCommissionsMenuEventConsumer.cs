@@ -44,7 +44,7 @@ namespace Nop.Plugin.Misc.SalesCommissions.Infrastructure
                 Url = eventMessage.GetMenuItemUrl(controller, action),
                 Visible = true,
                 IconClass = iconClass,
-                PermissionNames = new System.Collections.Generic.List<string> { permission }
+                PermissionNames = new List<string> { permission }
             };
         }
 

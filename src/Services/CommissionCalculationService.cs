@@ -1,4 +1,5 @@
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Orders;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
@@ -34,7 +35,7 @@ public class CommissionCalculationService : ICommissionCalculationService
 
     /// <inheritdoc />
     public virtual async Task<CommissionComputation> ComputeAsync(
-        Core.Domain.Orders.Order order, Salesperson salesperson)
+        Order order, Salesperson salesperson)
     {
         ArgumentNullException.ThrowIfNull(order);
         ArgumentNullException.ThrowIfNull(salesperson);
@@ -89,8 +90,8 @@ public class CommissionCalculationService : ICommissionCalculationService
     /// PriceInclTax, or margin; an order-level discount is deducted pro-rata by line value
     /// (clamped at zero) when enabled, and shipping is added pro-rata only when opted in.
     /// </summary>
-    private static decimal[] ComputeLineBases(Core.Domain.Orders.Order order,
-        IList<Core.Domain.Orders.OrderItem> items, SalesCommissionsSettings settings,
+    private static decimal[] ComputeLineBases(Order order,
+        IList<OrderItem> items, SalesCommissionsSettings settings,
         CommissionComputation computation)
     {
         var bases = new decimal[items.Count];
@@ -154,7 +155,7 @@ public class CommissionCalculationService : ICommissionCalculationService
     /// Computes the margin base for one line. A missing cost (zero or less) is recorded on
     /// the computation so the report can surface the omission, and the line base is zero.
     /// </summary>
-    private static decimal ComputeLineMargin(Core.Domain.Orders.OrderItem item, CommissionComputation computation)
+    private static decimal ComputeLineMargin(OrderItem item, CommissionComputation computation)
     {
         // A cost of zero or less is treated as unknown; the line then contributes no base and
         // HasMissingCosts is set.

@@ -1,7 +1,9 @@
 using System.Linq;
 using Nop.Core;
+using Nop.Core.Domain.Customers;
 using Nop.Data;
 using Nop.Plugin.Misc.SalesCommissions.Domain;
+using Nop.Services.Customers;
 
 namespace Nop.Plugin.Misc.SalesCommissions.Services;
 
@@ -12,7 +14,7 @@ public class RoleCommissionService : IRoleCommissionService
 {
     #region Fields
 
-    private readonly Nop.Services.Customers.ICustomerService _customerService;
+    private readonly ICustomerService _customerService;
     private readonly IRepository<RoleCommission> _roleCommissionRepository;
 
     #endregion
@@ -20,7 +22,7 @@ public class RoleCommissionService : IRoleCommissionService
     #region Ctor
 
     public RoleCommissionService(
-        Nop.Services.Customers.ICustomerService customerService,
+        ICustomerService customerService,
         IRepository<RoleCommission> roleCommissionRepository)
     {
         _customerService = customerService;
@@ -73,7 +75,7 @@ public class RoleCommissionService : IRoleCommissionService
     /// <param name="customer">Customer.</param>
     /// <param name="storeId">Store identifier.</param>
     /// <returns>Role commission if found.</returns>
-    public virtual async Task<RoleCommission> GetBestForCustomerAsync(Nop.Core.Domain.Customers.Customer customer, int storeId)
+    public virtual async Task<RoleCommission> GetBestForCustomerAsync(Customer customer, int storeId)
     {
         if (customer == null)
             return null;
